@@ -107,13 +107,16 @@ public partial class 文本统计和预测
 
     private partial class 预测列表迭代器 : IEnumerable<string>
     {
+        private readonly List<string> 候选 = new List<string>();
+        private int 位置;
         public 预测列表迭代器(string 文本)
         {
-
+            foreach (var 项 in 文本树.根.获取后续列表())
+                if (文本 == null || 文本.StartsWith(项.树.词)) 候选.Add(项.树.词);
         }
         public string 下一个预测()
         {
-            return null;
+            return 位置 < 候选.Count ? 候选[位置++] : null;
         }
     }
 }

@@ -253,7 +253,7 @@ namespace ElroVel
                     if (command.Action != "shop.read" && command.Action != "shop.rename")
                     {
                         result = Control == null ? ShopResult.For(command, "unsupported", null)
-                            : Control(command);
+                            : Control(command) ?? ShopResult.For(command, "unsupported", null);
                     }
                     else
                     {
