@@ -22,12 +22,11 @@ public static class 颜色 {
         return Color.FromArgb(color.R - min, color.G - min, color.B - min);
     }
     /// <summary>
-    /// Forcing RGB bits to 1 makes colorNum negative, so 0x00ffffff minus it sets the alpha high
-    /// and keeps channels; e.g. opaque white gives FromArgb(0x00ffffff + 1) = 0x01000000.
+    /// Flips the RGB bits and keeps alpha; e.g. opaque white gives opaque black.
     /// </summary>
     public static Color 反色(this Color color) {
-        int colorNum = color.ToArgb() | 0x00ffffff;
-        return Color.FromArgb(0x00ffffff - colorNum);
+        int colorNum = color.ToArgb() ^ 0x00ffffff;
+        return Color.FromArgb(colorNum);
     }
     /// <summary>
     /// Each channel is mirrored around 255 and alpha is dropped, so the result is always opaque;

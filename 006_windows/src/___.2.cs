@@ -19,6 +19,10 @@ public class 窗口类 : 基础窗口类
     /// 软件图标
     /// </summary>
     public static Icon 软件图标;
+    static 窗口类()
+    {
+        Application.Idle += 空闲;
+    }
     public 窗口类() : base()
     {
         this.SuspendLayout();
@@ -280,6 +284,7 @@ public class 窗口类 : 基础窗口类
         if ((control is Panel || control is PictureBox || control is 无边标签))
         {
             control.MouseDown += OnMouseDown;
+            control.DoubleClick += 窗口被双击;
         }
     }
     public const int WM_SYSCOMMAND = 0x0112;
@@ -387,8 +392,8 @@ public class 窗口类 : 基础窗口类
         return true;
     }
     /// <summary>
-    /// Each idle event runs at most one queued action, in the order they were added. This must be
-    /// hooked to Application.Idle for the queue to run.
+    /// Each idle event runs at most one queued action, in the order they were added. The static
+    /// constructor hooks it to Application.Idle.
     /// </summary>
     public static void 空闲(object sender, EventArgs e)
     {

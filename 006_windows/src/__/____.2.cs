@@ -18,27 +18,25 @@ namespace 控件
             int 行高 = 间距;
             int 按钮缩进 = 间距 - 3;
             int 按钮高度 = 行高 - 3;
-            // The object initialisers assign the keypad's own Left and Top as a side effect, and
-            // the last assignment leaves them at 150 and 100.
-            Controls.Add(new 数字按键 { Text = "7", Bounds = new Rectangle(Left = 0, Top = 0, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "8", Bounds = new Rectangle(Left = 间距, Top = 0, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "9", Bounds = new Rectangle(Left = 间距 * 2, Top = 0, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "4", Bounds = new Rectangle(Left = 0, Top = 行高, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "5", Bounds = new Rectangle(Left = 间距, Top = 行高, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "6", Bounds = new Rectangle(Left = 间距 * 2, Top = 行高, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "1", Bounds = new Rectangle(Left = 0, Top = 行高 * 2, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "2", Bounds = new Rectangle(Left = 间距, Top = 行高 * 2, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "3", Bounds = new Rectangle(Left = 间距 * 2, Top = 行高 * 2, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "0", Bounds = new Rectangle(Left = 0, Top = 行高 * 3, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "7", Bounds = new Rectangle(0, 0, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "8", Bounds = new Rectangle(间距, 0, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "9", Bounds = new Rectangle(间距 * 2, 0, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "4", Bounds = new Rectangle(0, 行高, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "5", Bounds = new Rectangle(间距, 行高, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "6", Bounds = new Rectangle(间距 * 2, 行高, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "1", Bounds = new Rectangle(0, 行高 * 2, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "2", Bounds = new Rectangle(间距, 行高 * 2, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "3", Bounds = new Rectangle(间距 * 2, 行高 * 2, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "0", Bounds = new Rectangle(0, 行高 * 3, 按钮缩进, 按钮高度) });
             // No key sits at column 1 of the bottom row, so "." is at x = 100.
-            Controls.Add(new 数字按键 { Text = ".", AccessibleName = "点", Bounds = new Rectangle(Left = 间距 * 2, Top = 行高 * 3, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "＋", Bounds = new Rectangle(Left = 间距 * 3, Top = 0, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "－", Bounds = new Rectangle(Left = 间距 * 4, Top = 0, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "×", Bounds = new Rectangle(Left = 间距 * 3, Top = 行高, 按钮缩进, 按钮高度) });
-            Controls.Add(new 数字按键 { Text = "÷", Bounds = new Rectangle(Left = 间距 * 4, Top = 行高, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = ".", AccessibleName = "点", Bounds = new Rectangle(间距 * 2, 行高 * 3, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "＋", Bounds = new Rectangle(间距 * 3, 0, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "－", Bounds = new Rectangle(间距 * 4, 0, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "×", Bounds = new Rectangle(间距 * 3, 行高, 按钮缩进, 按钮高度) });
+            Controls.Add(new 数字按键 { Text = "÷", Bounds = new Rectangle(间距 * 4, 行高, 按钮缩进, 按钮高度) });
             // Enter spans two cells each way, 97 by 97 px at (150,100), which fills the
             // bottom-right corner.
-            Controls.Add(new 确认按键 { Bounds = new Rectangle(Left = 间距 * 3, Top = 行高 * 2, 间距 + 按钮缩进, 行高 + 按钮高度) });
+            Controls.Add(new 确认按键 { Bounds = new Rectangle(间距 * 3, 行高 * 2, 间距 + 按钮缩进, 行高 + 按钮高度) });
             Width = 间距 * 5;
             Height = 行高 * 4;
             // The minimum size is pinned to the 250 by 200 grid so the keypad cannot shrink and

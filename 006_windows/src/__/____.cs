@@ -8,6 +8,12 @@ namespace 控件
     {
         public 控件列表() { }
 
+        protected override void OnLayout(LayoutEventArgs levent)
+        {
+            base.OnLayout(levent);
+            布局();
+        }
+
         private void 布局()
         {
             var 左 = this.Padding.Left;
@@ -15,10 +21,9 @@ namespace 控件
             // The cast to 控件 throws if any child of another type has been added.
             foreach (控件 个 in this.Controls)
             {
-                // Only the location is set, and every child goes to the same padded corner.
-                // Nothing advances 左 or 顶.
+                // Children are stacked from the padded corner downwards, one under another.
                 个.SetBounds(左, 顶, 0, 0, BoundsSpecified.Location);
-
+                顶 += 个.Height + 个.Margin.Vertical;
             }
         }
     }

@@ -107,7 +107,7 @@ namespace renvonix
         public static Color 底色;
         private static Color 默认背景色1;
 
-        public static Font 字体;
+        public static Font 字体 = Control.DefaultFont;
 
         /// <summary>计算合适的前景色</summary>
         public static Color 计算字体颜色(Color B)

@@ -58,6 +58,7 @@ namespace 界面库
 
 		internal void Invalidate()
 		{
+			刷新显示区();
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace 界面库
 
                 case 显示方式.填充:
                     // 保持宽高比，填满整个矩形（可能会裁剪）
-                    float fillScale = Math.Min((float)rect.Width / 图像.Width,
+                    float fillScale = Math.Max((float)rect.Width / 图像.Width,
                                              (float)rect.Height / 图像.Height);
                     int fillWidth = (int)(图像.Width * fillScale);
                     int fillHeight = (int)(图像.Height * fillScale);

@@ -602,6 +602,8 @@ namespace 界面库
                     child.绘图(绘图器, childRect);
                 }
             }
+            // 恢复原始裁剪区域
+            绘图器.SetClip(原始裁剪);
 
         }
         /// <summary>
@@ -801,11 +803,11 @@ namespace 界面库
             // children are on top. The deepest control found is returned.
             foreach (var item in 子控件s)
             {
-                // The hit test uses the same event location at every depth, without shifting it by
-                // the child's offset.
+                // A child's area is relative to this control, so the location is shifted into the
+                // child's coordinates before testing one level deeper.
                 if (item.占有区域.Contains(e.Location))
                 {
-                    r = item.坐标所在控件(e);
+                    r = item.坐标所在控件(new MouseEventArgs(e.Button, e.Clicks, e.X - item.占有区域.X, e.Y - item.占有区域.Y, e.Delta));
                     if (r == null) r = item;
                 }
             }

@@ -38,8 +38,7 @@ namespace 界面库
                 布局方式 = 控件.区域布局方式.上停靠,
                 缺省区 = new Rectangle(0, 0, 100, 25)
             };
-            // Direct assignment does not clear the layout cache or request a repaint.
-            this.TextChanged += (s, e) => 标题栏.文本 = this.Text;
+            this.TextChanged += (s, e) => 标题栏.设置文本(this.Text);
             标题栏.背景色 = Color.FromArgb(200, 196, 184);
             root控件.添加控件(标题栏);
 
