@@ -130,10 +130,7 @@ namespace 设备身份
             调用<PCI物理有线网卡身份结果>(new { v = 1, action = "select", candidates });
         public static PCI物理有线网卡身份结果 从旧系统候选选择(IEnumerable<PCI物理有线网卡候选> candidates, IEnumerable<PCI物理网卡永久地址> addresses) =>
             调用<PCI物理有线网卡身份结果>(new { v = 1, action = "legacy", candidates, addresses });
-        /// <summary>
-        /// Only pnp is sent; the physical argument is not passed to the native call.
-        /// </summary>
-        public static bool 是Windows7物理网络接口(bool? physical, string pnp) => 调用<bool>(new { v = 1, action = "win7Physical", pnp });
+        public static bool 是Windows7物理网络接口(bool? physical, string pnp) => 调用<bool>(new { v = 1, action = "win7Physical", physical, pnp });
         public static ushort? 转换Win32介质(ushort? medium) => 调用<ushort?>(new { v = 1, action = "win32Medium", medium });
         public static bool 是MSFT物理网络接口(bool? hardware, bool? virtualAdapter, uint? medium) => 调用<bool>(new { v = 1, action = "msftPhysical", hardware, virtualAdapter, medium });
     }

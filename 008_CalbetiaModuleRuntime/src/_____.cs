@@ -167,7 +167,10 @@ namespace Calbetia.ModuleRuntime {
         /// </summary>
         private bool 有效(工作 item){lock(gate) return !item.Invalidated && !closed.Contains(item.Scope) && item.Users>0 && work.TryGetValue(item.Key,out var x) && ReferenceEquals(x,item);}        
         private void 检查有效(工作 item){if(!有效(item))throw new OperationCanceledException("模块代次或作用域已失效。");}        
-        public void 使失效(string id,string scope){工作 item;lock(gate){if(!work.TryGetValue(scope+"\0"+id,out item))return;item.Invalidated=true;}安全取消(item.Invalid);if(item.Adapter.可取消)安全取消(item.Cancel);}        
+        /// <summary>
+        /// An entry kept with no users (保留到进程退出) is torn down here, since no last release will come.
+        /// </summary>
+        public void 使失效(string id,string scope){工作 item;TaskCompletionSource<bool> completion=null;lock(gate){if(!work.TryGetValue(scope+"\0"+id,out item))return;item.Invalidated=true;if(item.Users==0&&!item.Releasing){item.Releasing=true;completion=new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);item.Release=completion.Task;}}安全取消(item.Invalid);if(item.Adapter.可取消)安全取消(item.Cancel);if(completion!=null)_=最后释放Async(item,completion);}        
         public void 关闭作用域(string scope){工作[] items;lock(gate){closed.Add(scope);items=work.Values.Where(x=>x.Scope==scope).ToArray();foreach(var item in items)item.Invalidated=true;}foreach(var item in items){安全取消(item.Invalid);if(item.Adapter.可取消)安全取消(item.Cancel);}}        
         /// <summary>
         /// With 保留到进程退出 a successfully activated, still valid entry stays cached when its user
@@ -179,7 +182,7 @@ namespace Calbetia.ModuleRuntime {
         /// Waits for activation to settle, ignoring its error, so cleanup never races the
         /// activator. The entry is removed only if it is still the registered one.
         /// </summary>
-        private async Task 最后释放Async(工作 item,TaskCompletionSource<bool> completion){try{await item.Result.Task.ConfigureAwait(false);}catch{}var restored=!item.Recovery&&await 清理Async(item).ConfigureAwait(false);lock(gate){item.Recovery=!restored;if(restored&&work.TryGetValue(item.Key,out var current)&&ReferenceEquals(current,item))work.Remove(item.Key);}发送(item,参与方式.ReusedResult,文件状态.Ready,依赖状态.Ready,restored?激活状态.Released:激活状态.RecoveryUnconfirmed,调用状态.Succeeded,restored?"released":"recovery-unconfirmed");completion.TrySetResult(restored);}        
+        private async Task 最后释放Async(工作 item,TaskCompletionSource<bool> completion){try{await item.Result.Task.ConfigureAwait(false);}catch{}var restored=!item.Recovery&&await 清理Async(item).ConfigureAwait(false);lock(gate){item.Recovery=!restored;if(restored&&work.TryGetValue(item.Key,out var current)&&ReferenceEquals(current,item))work.Remove(item.Key);}var succeeded=item.Result.Task.Status==TaskStatus.RanToCompletion;发送(item,参与方式.ReusedResult,item.File,item.Dependencies,restored?激活状态.Released:激活状态.RecoveryUnconfirmed,succeeded?调用状态.Succeeded:调用状态.Failed,restored?"released":"recovery-unconfirmed");completion.TrySetResult(restored);}        
         /// <summary>
         /// Order matters: the capability is released first, and on false everything else is kept,
         /// so the retry in 重验恢复Async starts from a consistent state. Any exception counts as not

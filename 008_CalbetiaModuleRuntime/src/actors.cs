@@ -3,7 +3,8 @@ namespace Calbetia.ModuleRuntime {
     using System.Threading;
     using System.Threading.Tasks;
 
-    public enum 激活状态 { NotStarted, Activating, Ready, Failed, Releasing, RecoveryUnconfirmed }
+    public enum 激活状态 { NotStarted, Activating, Ready, Failed, Releasing, RecoveryUnconfirmed, Released }
+#if DUPLICATE
     public enum 调用状态 { Waiting, Succeeded, Failed, Cancelled }
     /// <summary>
     /// Contract for one module's activation lifecycle: probe readiness, activate to obtain a
@@ -20,4 +21,5 @@ namespace Calbetia.ModuleRuntime {
         Task<object> 激活Async(模块激活上下文 context, CancellationToken token);
         Task<bool> 释放Async(模块激活上下文 context, object capability);
     }
+#endif
 }

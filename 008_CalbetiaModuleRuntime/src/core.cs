@@ -21,11 +21,12 @@ namespace Calbetia.ModuleRuntime {
         /// <summary>
         /// Requests for the same id share one 工作 entry, and Users counts the waiting callers. Only
         /// the caller that creates the entry starts the work, so concurrent callers never launch a
-        /// second updater process. When the last waiter leaves, the shared work is cancelled. The
+        /// second updater process, except that an explicit retry does not join an automatic job: it
+        /// replaces the entry and reaches the core as explicit. When the last waiter leaves, the shared work is cancelled. The
         /// map entry is removed only if it still points to this item, so a newer entry for the same
         /// id is left alone.
         /// </summary>
-        internal async Task<模块材料> 确保文件Async(string id, CancellationToken token, bool 主动重试) { token.ThrowIfCancellationRequested(); context.验证闭包(id); bool create=false; 工作 item; lock(gate){ if(!work.TryGetValue(id,out item)){item=new 工作(); work.Add(id,item); create=true;} item.Users++;} if(create) 执行Async(id,item,主动重试); try{ return await 异步等待.等待Async(item.Result.Task,token).ConfigureAwait(false); } finally { bool cancel; lock(gate){ cancel=(--item.Users==0); 工作 current; if(cancel && work.TryGetValue(id,out current) && ReferenceEquals(current,item)) work.Remove(id);} if(cancel) item.Cancel.Cancel(); } }
+        internal async Task<模块材料> 确保文件Async(string id, CancellationToken token, bool 主动重试) { token.ThrowIfCancellationRequested(); context.验证闭包(id); bool create=false; 工作 item; lock(gate){ if(!work.TryGetValue(id,out item)||(主动重试&&!item.Explicit)){item=new 工作{Explicit=主动重试}; work[id]=item; create=true;} item.Users++;} if(create) 执行Async(id,item,主动重试); try{ return await 异步等待.等待Async(item.Result.Task,token).ConfigureAwait(false); } finally { bool cancel; lock(gate){ cancel=(--item.Users==0); 工作 current; if(cancel && work.TryGetValue(id,out current) && ReferenceEquals(current,item)) work.Remove(id);} if(cancel) item.Cancel.Cancel(); } }
         async Task 执行Async(string id, 工作 item, bool 主动重试) { try { var result=item.Result; var material=await 调用核心Async(id,item.Cancel.Token,主动重试).ConfigureAwait(false); result.TrySetResult(material); } catch(Exception error){item.Result.TrySetException(error);} }
         async Task<模块材料> 调用核心Async(string id, CancellationToken token, bool 主动重试) {
             // The link check runs both before and after the directory is created, so a link placed
@@ -61,7 +62,7 @@ namespace Calbetia.ModuleRuntime {
         /// backslashes are trimmed so that a root such as C:\x\ does not escape the closing quote.
         /// </summary>
         static string 引用(string path){ if(path.IndexOf('"')>=0) throw new InvalidDataException("模块路径无效。"); return '"'+path.TrimEnd('\\')+'"'; }
-        sealed class 工作{public int Users; public readonly CancellationTokenSource Cancel=new CancellationTokenSource(); public readonly TaskCompletionSource<模块材料> Result=new TaskCompletionSource<模块材料>(TaskCreationOptions.RunContinuationsAsynchronously);}
+        sealed class 工作{public int Users; public bool Explicit; public readonly CancellationTokenSource Cancel=new CancellationTokenSource(); public readonly TaskCompletionSource<模块材料> Result=new TaskCompletionSource<模块材料>(TaskCreationOptions.RunContinuationsAsynchronously);}
         sealed class 回执 {public int protocolVersion{get;set;} public string requestId{get;set;} public bool success{get;set;} public string releaseId{get;set;} public string manifestHash{get;set;} public string platform{get;set;} public string stage{get;set;} public string errorCode{get;set;} public long nextAllowedUtcTicks{get;set;} public string moduleId{get;set;} public string version{get;set;} public string materialRoot{get;set;} public string[] files{get;set;} public 回执[] dependencies{get;set;}}
     }
     /// <summary>持有一个模块准备租约与一次显式参与；释放后不再被重新返回。</summary>
