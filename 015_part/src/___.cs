@@ -568,8 +568,10 @@ public class 表达串
                                 恢复栈.Push(new 堆栈信息() { 解析器 = 当前, 返回位置 = 返回位置 });
                                 返回位置 = 执行位置.非的同名串循环;
                                 当前 = new 解析器() { 父解析器 = 当前, 本串 = 指定串子.非.同名串[当前串子索引], 解析树 = 子解析树 };
-                                // The index is pushed before the limit because 下一同名串 pops them in
-                                // reverse order.
+                                // The start, the index and the limit are pushed in this order because
+                                // 下一同名串 pops them in reverse order. The start is kept because a
+                                // later sibling's entry overwrites the parent's 起始源码i.
+                                循环栈.Push(源码i);
                                 循环栈.Push(当前串子索引);
                                 循环栈.Push(跳终点);
                                 步骤 = 解析步骤.匹配;
@@ -577,6 +579,7 @@ public class 表达串
                             case 解析步骤.下一同名串:
                                 跳终点 = 循环栈.Pop();
                                 当前串子索引 = 循环栈.Pop();
+                                当前.起始源码i = 循环栈.Pop();
                                 // Once the root has succeeded, the remaining alternatives are
                                 // skipped and the stacks just unwind.
                                 if (真)
@@ -800,7 +803,7 @@ public class 表达串
     {
         // Line breaks are removed and doubled semicolons are collapsed, so the statements form one
         // continuous run for the grammar.
-        源码 = 源码.Replace("\r\n", "").Replace(";;", ";");
+        源码 = 源码.Replace("\r", "").Replace("\n", "").Replace(";;", ";");
         string 返回 = "";
         Stopwatch sw = new Stopwatch();
         sw.Start();

@@ -523,7 +523,7 @@ public class 数据包 : List<数据包.数据表达式>
         var a = 数据包.Get("加数");
         var b = 数据包.Get("被加数");
         // The dynamic call resolves + at run time from the boxed runtime types of a and b.
-        return (dynamic)a + b;
+        return (dynamic)a + (dynamic)b;
     }
     #endregion
 }

@@ -25,6 +25,9 @@ namespace 数据库
             else if (type == typeof(string)) return encoding.GetString(bs);
             else if (type == typeof(bool)) return BitConverter.ToBoolean(bs, 0);
             else if (type == typeof(short)) return BitConverter.ToInt16(bs, 0);
+            else if (type == typeof(byte)) return (byte)BitConverter.ToInt16(bs, 0);
+            else if (type == typeof(Guid)) return new Guid(bs);
+            else if (type == typeof(DateTimeOffset)) return new DateTimeOffset(BitConverter.ToInt64(bs, 0), TimeSpan.Zero);
             else if (type == typeof(int)) return BitConverter.ToInt32(bs, 0);
             else if (type == typeof(long)) return BitConverter.ToInt64(bs, 0);
             else if (type == typeof(float)) return BitConverter.ToSingle(bs, 0);

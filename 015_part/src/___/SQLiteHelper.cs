@@ -93,13 +93,13 @@ namespace 数据库
         public string 备份数据库()
         {
             string 数据库;
-            数据库 = @"数据库\数据库.sqlite";
+            数据库 = Path.Combine("数据库", "数据库.sqlite");
             if (File.Exists(数据库))
             {
                 if (需要备份数据库)
                 {
                     long len = 获取文件大小(数据库);
-                    数据库 = @"数据库\数据库_备份.sqlite";
+                    数据库 = Path.Combine("数据库", "数据库_备份.sqlite");
                     long len2 = 获取文件大小(数据库);
                     // If the previous backup is larger than the live file, it is renamed with a
                     // timestamp so it is kept. A failed rename is ignored.
@@ -107,7 +107,7 @@ namespace 数据库
                     {
                         try
                         {
-                            File.Move(数据库, string.Format(@".\数据库\数据库{0:yy年M月d日H时m分s秒}.sqlite", DateTime.Now));
+                            File.Move(数据库, Path.Combine(".", "数据库", string.Format("数据库{0:yy年M月d日H时m分s秒}.sqlite", DateTime.Now)));
                         }
                         catch (Exception) { }
                     }
@@ -115,7 +115,7 @@ namespace 数据库
                     // Any old copy in that slot is deleted first.
                     if (File.Exists(数据库))
                     {
-                        数据库 = @"数据库\数据库_备份2.sqlite";
+                        数据库 = Path.Combine("数据库", "数据库_备份2.sqlite");
                         if (File.Exists(数据库)) File.Delete(数据库);
                     }
 
@@ -206,14 +206,14 @@ namespace 数据库
 
         public string 备份()
         {
-            备份路径 = string.Format(@".\数据库\{0}{1:yy年M月d日H时m分s秒}.sqlite", Path.GetFileNameWithoutExtension(路径), DateTime.Now);
+            备份路径 = Path.Combine(".", "数据库", string.Format("{0}{1:yy年M月d日H时m分s秒}.sqlite", Path.GetFileNameWithoutExtension(路径), DateTime.Now));
             主.Backup(备份路径);
             return 备份路径;
         }
 
         public string 备份副本()
         {
-            备份路径 = @".\数据库\数据库_备份.sqlite";
+            备份路径 = Path.Combine(".", "数据库", "数据库_备份.sqlite");
             主.Backup(备份路径);
             return 备份路径;
         }
@@ -305,7 +305,7 @@ namespace 数据库
         {
             lock (objForLock)
             {
-                return cnn.CreateTable<T>();
+                return (int)cnn.CreateTable<T>();
             }
         }
 
@@ -313,7 +313,7 @@ namespace 数据库
         {
             lock (objForLock)
             {
-                return cnn.CreateTable(type);
+                return (int)cnn.CreateTable(type);
             }
         }
 
@@ -350,7 +350,7 @@ namespace 数据库
             {
                 SQLiteHelper.数据库目录 = 数据库目录;
                 SQLiteHelper.main = new SQLiteHelper(v, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
-                SQLiteHelper.次要 = new SQLiteHelper(数据库目录 + "\\次要数据库.sqlite", SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
+                SQLiteHelper.次要 = new SQLiteHelper(Path.Combine(数据库目录, "次要数据库.sqlite"), SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
             }
         }
 
@@ -449,7 +449,7 @@ namespace 数据库
             通知备份数据库();
             lock (objForLock)
             {
-                return 完成批次(objects, cnn.InsertAll);
+                return 完成批次(objects, o => cnn.InsertAll(o));
             }
         }
 
@@ -654,13 +654,13 @@ namespace 数据库
             {
                 // A closed connection has a zeroed handle. The native calls below must never
                 // receive it.
-                if (cnn == null || cnn.Handle == IntPtr.Zero)
+                if (cnn == null || cnn.Handle == null)
                     throw new InvalidOperationException("数据库连接已关闭，异步保存不能访问已置零的原生句柄");
                 int 事务前自动提交 = -1;
                 // GetAutocommit returning 0 means a transaction is open even if the wrapper's flag
                 // says otherwise. Joining it would make the batch's commit depend on an outer
                 // transaction that may still roll back.
-                if (cnn.IsInTransaction || (事务前自动提交 = SQLite3.GetAutocommit(cnn.Handle)) == 0)
+                if (cnn.IsInTransaction || (事务前自动提交 = SQLitePCL.raw.sqlite3_get_autocommit(cnn.Handle)) == 0)
                 {
                     try { 保存诊断.记录写前门槛拒绝(事务前自动提交); }
                     catch (Exception) { }
@@ -757,7 +757,7 @@ namespace 数据库
                     // Keys are restored only when the error came from SQLite, the pre-write state
                     // was captured, and the connection is back in autocommit. Autocommit means the
                     // rollback really happened, so the old keys match the database again.
-                    if (sqlite异常 != null && 已取得保存前状态 && SQLite3.GetAutocommit(cnn.Handle) != 0)
+                    if (sqlite异常 != null && 已取得保存前状态 && SQLitePCL.raw.sqlite3_get_autocommit(cnn.Handle) != 0)
                     {
                         try
                         {
@@ -799,7 +799,7 @@ namespace 数据库
                         bool? 恢复资格 = null;
                         // Rollback is counted as confirmed only for a SQLite error with the
                         // connection back in autocommit.
-                        try { int 值 = SQLite3.GetAutocommit(cnn.Handle); 自动提交 = 值; 恢复资格 = sqlite异常 != null && 值 != 0; }
+                        try { int 值 = SQLitePCL.raw.sqlite3_get_autocommit(cnn.Handle); 自动提交 = 值; 恢复资格 = sqlite异常 != null && 值 != 0; }
                         catch (Exception) { }
                         记录批次失败(路径快照, 动作已跑完 ? "commit" : (已取得保存前状态 ? "write" : "prewrite"), 已取得保存前状态, 恢复资格, false, sqlite异常, 瞬间已采样, 瞬间主码, 瞬间扩展, 自动提交);
                     }
@@ -807,7 +807,7 @@ namespace 数据库
                     throw;
                 }
                 int 提交后自动提交 = -1;
-                try { 提交后自动提交 = SQLite3.GetAutocommit(cnn.Handle); } catch (Exception) { }
+                try { 提交后自动提交 = SQLitePCL.raw.sqlite3_get_autocommit(cnn.Handle); } catch (Exception) { }
                 try { 保存诊断.记录事务已提交(路径快照, 行数, 提交后自动提交); }
                 catch (Exception) { }
                 通知已提交变化(类型.Select(a => a.Name).ToArray());
@@ -840,7 +840,7 @@ namespace 数据库
             通知备份数据库();
             lock (objForLock)
             {
-                return 完成批次(objects, cnn.UpdateAll);
+                return 完成批次(objects, o => cnn.UpdateAll(o));
             }
         }
 
@@ -888,7 +888,7 @@ namespace 数据库
             lock (objForLock)
             {
                 确保允许创建连接();
-                if (cnn == null || cnn.Handle == IntPtr.Zero) throw new InvalidOperationException("数据库连接已关闭，不能创建备份");
+                if (cnn == null || cnn.Handle == null) throw new InvalidOperationException("数据库连接已关闭，不能创建备份");
                 try
                 {
                     try
@@ -918,7 +918,7 @@ namespace 数据库
             {
                 目标 = new SQLiteConnection(临时路径, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, false);
                 目标.BusyTimeout = TimeSpan.FromSeconds(3);
-                句柄 = sqlite3_backup_init(目标.Handle, "main", cnn.Handle, "main");
+                句柄 = sqlite3_backup_init(目标.Handle.DangerousGetHandle(), "main", cnn.Handle.DangerousGetHandle(), "main");
                 if (句柄 == IntPtr.Zero) throw SQLiteException.New(SQLite3.Result.Error, SQLite3.GetErrmsg(目标.Handle));
                 SQLite3.Result 状态; int 忙重试 = 0;
                 do

@@ -18,14 +18,14 @@ namespace 数据库
                 int 属性号 = Bytes编号表.取编号(字段);
                 var 组s = new List<组<byte[], int>>();
                 表.Get().遍历处理( a=> {
-                    var b = 数据记录s.Def.Get(a, 属性号).值;
+                    var b = 数据记录s.Def.Get(a, 属性号)?.值;
                     var p = 组s.Find(bs => 基础功能.等于(bs.Key, b));
                     if(p == null)
                     {
                         p = new 组<byte[], int> { Key=b};
-                        p.Add(a);
                         组s.Add(p);
                     }
+                    p.Add(a);
                     return true;
                 });
                 return 组s;

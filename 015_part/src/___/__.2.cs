@@ -15,7 +15,7 @@ namespace 数据库
         /// 默认工作目录,系统的应用程序工作目录
         /// </summary>
         static public string 工作文件夹;
-        static public 提醒函数 提醒, 提示;
+        static public 提醒函数 提醒 = v => System.Diagnostics.Trace.WriteLine(v), 提示 = v => System.Diagnostics.Trace.WriteLine(v);
         static public string 路径;
         public static Action<Exception> 异步保存失败报告;
         private static int 已进入母盘清理静默状态;
@@ -41,7 +41,7 @@ namespace 数据库
                 {
                     string p = Path.Combine(d.Name, "收款数据");
                     try {
-                        if (TestDirectoryWritable(p)) return p + "\\";
+                        if (TestDirectoryWritable(p)) return p + Path.DirectorySeparatorChar;
                     }
                     catch
                     {
@@ -55,7 +55,7 @@ namespace 数据库
                 string p = Path.Combine(c盘.Name, "收款数据");
                 // C is the last resort. An empty return tells the caller to keep the folder under
                 // AppData.
-                if (TestDirectoryWritable(p)) return p + "\\";
+                if (TestDirectoryWritable(p)) return p + Path.DirectorySeparatorChar;
             }
             return string.Empty;
         }
@@ -82,7 +82,7 @@ namespace 数据库
             {
                 // Only the voice cache and installer folders are cleared. Any failure is ignored
                 // so startup continues even if files are locked.
-                基础功能.批量删除文件夹其中(Path.Combine(v, @"用于程序加速(可删除)\语音"));
+                基础功能.批量删除文件夹其中(Path.Combine(v, "用于程序加速(可删除)", "语音"));
                 基础功能.清空文件夹尽可能(Path.Combine(v, "安装包"));
             }
             catch (Exception ex)
@@ -122,8 +122,7 @@ namespace 数据库
                     }
                 }
 
-                string 提醒数据存储文件夹 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
-                    @"\收款语音播报\";
+                string 提醒数据存储文件夹 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "收款语音播报") + Path.DirectorySeparatorChar;
 
                 基础功能.提醒("正在更改数据文件夹");
 
@@ -194,7 +193,7 @@ namespace 数据库
             {
                 try
                 {
-                    路径 = v + "\\数据库.sqlite";
+                    路径 = Path.Combine(v, "数据库.sqlite");
                     SQLiteHelper.打开(v, 路径);
                     return;
                 }

@@ -14,7 +14,7 @@ namespace 数据库
             // 设置工作文件夹 must run before that.
             string sqlitePath = Path.Combine(Directory.GetCurrentDirectory(), "数据库");
             Directory.CreateDirectory(sqlitePath);
-            SQLite = new SQLiteHelper(sqlitePath + "\\收钱快报数据库.sqlite"
+            SQLite = new SQLiteHelper(Path.Combine(sqlitePath, "收钱快报数据库.sqlite")
                          , SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
         }
         public static SQLiteHelper SQLite;

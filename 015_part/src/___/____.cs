@@ -27,7 +27,7 @@ namespace 数据库
                 {
                     // Exactly one updated row ends the call; any other count falls through to
                     // insert a new row.
-                    if (数据库.默认.次要.Execute(sql, image, name) == 1) return;
+                    if (数据库.默认.次要.Execute(sql, 基础功能.Bitmap2Bytes(image), name) == 1) return;
                 }
                 catch (Exception ex)
                 {
@@ -35,7 +35,7 @@ namespace 数据库
                     {
                         Type tp = typeof(缓存图片);
                         数据库.默认.次要.CreateTables(tp);
-                        数据库.默认.次要.Execute(sql, image, name);
+                        数据库.默认.次要.Execute(sql, 基础功能.Bitmap2Bytes(image), name);
 
                         return;
                     }
@@ -46,6 +46,7 @@ namespace 数据库
                 keyValues.Add(name, image);
             }
             // A null image is cached in memory but never written to the database.
+            if (image != null) 数据库.默认.次要.CreateTables(typeof(缓存图片));
             if (image != null) 数据库.默认.次要.Add(new 缓存图片()   //新建
             {
                 name = name,
@@ -62,7 +63,7 @@ namespace 数据库
             {
                 try
                 {
-                    img = 数据库.默认.次要.查找值<System.Drawing.Image>("缓存图片", "name", name, "image");
+                    img = 基础功能.Bytes2Bitmap(数据库.默认.次要.查找值<byte[]>("缓存图片", "name", name, "image"));
                     if (img == null) return null;
                     图像只读内容.登记独占只读(img);
                     keyValues.Add(name, img);
@@ -85,7 +86,10 @@ namespace 数据库
         }
         [PrimaryKey]
         public string name { get; set; }
+        [Ignore]
         public System.Drawing.Image image { get; set; }
+        [Column("image")]
+        public byte[] 图像字节 { get => 基础功能.Bitmap2Bytes(image); set => image = 基础功能.Bytes2Bitmap(value); }
         /// <summary>
         /// This is a plain Dictionary with no locking, so Set and Get are safe to call only from
         /// one thread at a time.

@@ -383,7 +383,7 @@ namespace 数据库
                     // Each object's current record for this property is fetched directly, so
                     // deletions are reflected by whatever Get returns.
                     Put记录 记录 = 数据记录s.Def.Get(对象号, 属性号);
-                    if (判断(记录.值))
+                    if (记录 != null && 判断(记录.值))
                     {
                         对象号集合缓存.Add(记录.对象号);
                     }

@@ -6,7 +6,9 @@ using System.Threading;
 
 namespace 数据库
 {
+#if DUPLICATE
     public enum 异步保存阶段 { 等待, 执行中, 已提交, 未确认, 已被业务覆盖, 母盘清理已放弃 }
+#endif
 
     public sealed class 异步保存回执
     {
@@ -175,8 +177,8 @@ namespace 数据库
             lock (同步锁)
             {
                 // On success the receipt leaves 未决 and drops its data. If any item was
-                // overwritten, the stage is 母盘清理已放弃 rather than 已提交.
-                if (失败 == null) { if (回执.覆盖项目数 == 0) { try { 保存诊断.记录提交移除前(回执, 影响, 未决.Count); } catch(Exception) { } } 回执.当前阶段 = 回执.覆盖项目数 == 0 ? 异步保存阶段.已提交 : 异步保存阶段.母盘清理已放弃; 回执.提交行数 = 影响; 回执.数据 = null; 回执.已覆盖位置 = null; 回执.原始异常 = null; 回执.根失败 = null; 未决.Remove(回执); }
+                // overwritten, the stage is 已被业务覆盖 rather than 已提交.
+                if (失败 == null) { if (回执.覆盖项目数 == 0) { try { 保存诊断.记录提交移除前(回执, 影响, 未决.Count); } catch(Exception) { } } 回执.当前阶段 = 回执.覆盖项目数 == 0 ? 异步保存阶段.已提交 : 异步保存阶段.已被业务覆盖; 回执.提交行数 = 影响; 回执.数据 = null; 回执.已覆盖位置 = null; 回执.原始异常 = null; 回执.根失败 = null; 未决.Remove(回执); }
                 else { 回执.当前阶段 = 异步保存阶段.未确认; 回执.原始异常 = 失败; try { 保存诊断.记录未确认保留(回执, 未决.Count); } catch(Exception) { } }
                 Monitor.PulseAll(同步锁);
             }

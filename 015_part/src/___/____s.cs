@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using SQLite;
-using SQLiteHelper;
+using static 数据库.SQLiteHelper;
 
 namespace 数据库
 {
@@ -18,7 +18,7 @@ namespace 数据库
         }
         public 数据记录s()
         {
-            Put记录List = 数据基础功能.SQLite.恢复ListAll<Put记录>();
+            Put记录List = 数据基础功能.SQLite.恢复ListAll<Put记录>(null);
         }
 
         对象号分组对象 对象号分组 = new 对象号分组对象();
@@ -52,6 +52,7 @@ namespace 数据库
                     PutProperties(表名称, properties, item);
                     返回值++;
                 }
+                数据基础功能.保存();
             }
 
             public PutWork(System.Collections.IEnumerable s)

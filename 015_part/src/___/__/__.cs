@@ -1,4 +1,4 @@
-using 数据库.抽象.数据记录;
+using 数据库;
 using 基础功能;
 using DraveLor.Serialization;
 using System;
