@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
@@ -40,6 +41,14 @@ namespace Evtelix.DeviceControl
             // Receipts that are invalid, for another device or not "resolved" are dropped without
             // a report.
             if (receipt == null || !receipt.IsValid() || receipt.DeviceId != deviceId || receipt.State != "resolved") return;
+            // A receipt already taken on this connection is not handed on again; the record keeps
+            // the newest 1024 ids.
+            lock (gate)
+            {
+                if (received.ContainsKey(receipt.IncidentId)) return;
+                if (received.Count >= 1024) received.Remove(received.OrderBy(item => item.Value).First().Key);
+                received[receipt.IncidentId] = DateTime.UtcNow.Ticks;
+            }
             try { accept(ControlJson.Json(receipt)); }
             catch (Exception error)
             {
@@ -48,6 +57,56 @@ namespace Evtelix.DeviceControl
                 lock (gate) received.Remove(receipt.IncidentId ?? string.Empty);
                 report("故障修复回执保存失败：" + DeviceControlClient.FailureCode(error));
                 abort();
+            }
+        }
+
+        /// <summary>
+        /// Sends each local report once per connection with ReportIncident, rereading the reports
+        /// every 5 s. ControlFailurePolicy decides what a refusal means: wait until the reports
+        /// change, wait for the next connection, reconnect now, or retry with backoff.
+        /// </summary>
+        public override async Task RunAsync(DeviceControlConnection connection)
+        {
+            var sent = new HashSet<string>(StringComparer.Ordinal);
+            string refused = null;
+            int failures = 0;
+            while (connection.IsReady)
+            {
+                int delay = 5000;
+                try
+                {
+                    string json = read();
+                    if (json != refused)
+                    {
+                        refused = null;
+                        foreach (IncidentReport report in ReadReports())
+                        {
+                            if (report?.IncidentId == null || sent.Contains(report.IncidentId)) continue;
+                            lock (gate) if (received.ContainsKey(report.IncidentId)) continue;
+                            using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(connection.Stopping))
+                            {
+                                timeout.CancelAfter(7000);
+                                await connection.InvokeAsync("ReportIncident", timeout.Token, report).ConfigureAwait(false);
+                            }
+                            sent.Add(report.IncidentId);
+                        }
+                    }
+                    failures = 0;
+                }
+                catch (OperationCanceledException) when (connection.Stopping.IsCancellationRequested) { return; }
+                catch (Exception error)
+                {
+                    connection.Report("故障上报待续：" + DeviceControlClient.FailureCode(error));
+                    switch (ControlFailurePolicy.Action(error))
+                    {
+                        case ControlRetryAction.WaitForConnection: return;
+                        case ControlRetryAction.Reconnect: connection.Abort(); return;
+                        case ControlRetryAction.WaitForRevision: try { refused = read(); } catch (Exception) { } break;
+                        default: delay = Math.Min(30000, 1000 * (1 << Math.Min(failures++, 5))); break;
+                    }
+                }
+                try { await Task.Delay(delay, connection.Stopping).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
             }
         }
 
