@@ -368,14 +368,14 @@ namespace 微信支付宝收款语音播报.系统重装
             var 项 = new List<下载项>
             {
                 新建下载项("Windows 原版 ISO", 清单.安装包地址, Path.Combine(任务目录, "windows-install.iso"), 清单.安装包字节数, 清单.安装包Sha256, true),
-                新建下载项("WinPE", 清单.WinPe地址, Path.Combine(任务目录, "sqbb-winre.wim"), 清单.WinPe字节数, 清单.WinPeSha256)
+                新建下载项("WinPE", 清单.WinPe地址, Path.Combine(任务目录, "ixlavio-winre.wim"), 清单.WinPe字节数, 清单.WinPeSha256)
             };
             for (int i = 0; i < 清单.驱动包.Count; i++)
             {
                 var 驱动 = 清单.驱动包[i];
                 项.Add(新建下载项(驱动.名称, 驱动.地址, Path.Combine(任务目录, "driver-" + (i + 1).ToString("D3") + ".zip"), 驱动.字节数, 驱动.Sha256));
             }
-            项.Add(新建下载项("首次启动收尾器", 清单.首次启动地址, Path.Combine(任务目录, "sqbb-bootstrap.exe"), 清单.首次启动字节数, 清单.首次启动Sha256));
+            项.Add(新建下载项("首次启动收尾器", 清单.首次启动地址, Path.Combine(任务目录, "ixlavio-bootstrap.exe"), 清单.首次启动字节数, 清单.首次启动Sha256));
             return 项;
         }
 

@@ -540,10 +540,10 @@ namespace 微信支付宝收款语音播报.系统重装
                     IsoPath = "windows-install.iso",
                     IsoBytes = 内容.安装包字节数,
                     IsoSha256 = 内容.安装包Sha256,
-                    WinPePath = "sqbb-winre.wim",
+                    WinPePath = "ixlavio-winre.wim",
                     WinPeBytes = 内容.WinPe字节数,
                     WinPeSha256 = 内容.WinPeSha256,
-                    BootstrapPath = "sqbb-bootstrap.exe",
+                    BootstrapPath = "ixlavio-bootstrap.exe",
                     BootstrapBytes = 内容.首次启动字节数,
                     BootstrapSha256 = 内容.首次启动Sha256,
                     Drivers = 内容.驱动包
