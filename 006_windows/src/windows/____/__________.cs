@@ -17,7 +17,7 @@ namespace windows.微信清理 {
             错误 = null;
             if (!尝试发现全部数据根目录(out var 数据根目录, out 错误)) return false;
             var 退出结果 = 进程协调器.尝试正常退出();
-            if (退出结果.状态 != 微信4进程退出类型.已退出) {
+            if (退出结果.状态 != 微信4进程退出状态.已退出) {
                 // A null list of remaining processes is treated as empty, so the message falls
                 // back to a generic text instead of failing.
                 var 进程 = string.Join("、", 退出结果.仍在运行进程 ?? System.Array.Empty<string>());
@@ -37,9 +37,7 @@ namespace windows.微信清理 {
             // Any candidate that exists but cannot be checked aborts discovery with an empty list.
             // Candidates that are missing or have a blank base directory are skipped.
             if (!尝试添加基础目录候选(结果, 环境.我的文档目录, "WeChat Files", out 错误) || !尝试添加基础目录候选(结果, 环境.我的文档目录, "xwechat_files", out 错误) || !尝试添加基础目录候选(结果, 环境.本地应用数据目录, System.IO.Path.Combine("Tencent", "xwechat_files"), out 错误)) { 数据根目录 = System.Array.Empty<string>(); return false; }
-            // The roaming folder is read from the system directly, not from 环境, so tests that
-            // inject 环境 still see the real roaming path here.
-            var 漫游应用数据目录 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            var 漫游应用数据目录 = 环境.漫游应用数据目录;
             if (!尝试添加基础目录候选(结果, 漫游应用数据目录, System.IO.Path.Combine("Tencent", "WeChat"), out 错误) || !尝试添加基础目录候选(结果, 漫游应用数据目录, System.IO.Path.Combine("Tencent", "Weixin"), out 错误)) { 数据根目录 = System.Array.Empty<string>(); return false; }
             foreach (var 目录 in 环境.驱动器根目录 ?? System.Array.Empty<string>()) {
                 if (!尝试添加基础目录候选(结果, 目录, "WeChat Files", out 错误) || !尝试添加基础目录候选(结果, 目录, "xwechat_files", out 错误)) { 数据根目录 = System.Array.Empty<string>(); return false; }
