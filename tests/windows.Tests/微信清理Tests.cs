@@ -84,6 +84,23 @@ public class 微信清理Tests
     }
 
     [Fact]
+    public void 服务_请求停止后以用户停止结束且不删除()
+    {
+        var (环境, 数据根) = 微信目录(新目录());
+        Directory.CreateDirectory(Path.Combine(数据根, "wxid_a", "msg"));
+        var 缓存 = 写文件(Path.Combine(数据根, "wxid_a", "cache", "c.dat"), 100, TimeSpan.FromDays(3));
+        using var 服务 = new 磁盘清理服务(new 测试后端(), new 微信4清理服务(环境, 无微信()), TimeSpan.FromMinutes(2));
+        var 完成 = new TaskCompletionSource<微信4清理结果>();
+        服务.微信清理完成 += 结果 => 完成.TrySetResult(结果);
+        var 任务 = 服务.创建微信清理任务(微信4清理请求.轻度请求());
+        Assert.True(服务.尝试开始微信清理(任务));
+        服务.请求停止微信清理(任务);
+        Assert.True(完成.Task.Wait(20000));
+        Assert.Equal(微信4清理停止原因.用户停止, 完成.Task.Result.停止原因);
+        Assert.True(File.Exists(缓存));
+    }
+
+    [Fact]
     public void 服务_微信未退出时不删除()
     {
         var (环境, 数据根) = 微信目录(新目录());

@@ -64,9 +64,13 @@ public class 磁盘清理Tests
     {
         var 后端 = new 测试后端().加文件(3, 1000);
         using var 服务 = new 磁盘清理服务(后端, TimeSpan.FromMinutes(2));
-        var 结果 = 运行至结束(服务, () => 服务.尝试开始(磁盘清理请求.最大清理()));
+        var 任务 = 服务.创建系统清理任务(磁盘清理请求.最大清理());
+        var 任务进度 = new List<磁盘清理任务>();
+        服务.系统清理任务进度更新 += (所属, _) => { lock (任务进度) 任务进度.Add(所属); };
+        var 结果 = 运行至结束(服务, () => 服务.尝试开始(任务));
         Assert.Equal(磁盘清理停止原因.候选耗尽, 结果.停止原因);
         Assert.Equal(3, 结果.已删除文件数);
+        lock (任务进度) Assert.All(任务进度, 所属 => Assert.Same(任务, 所属));
         Assert.Equal(3000, 结果.实际释放字节数);
         Assert.Equal(结果.停止原因, 服务.最新进度.停止原因);
     }
