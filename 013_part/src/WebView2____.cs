@@ -116,7 +116,7 @@ namespace 浏览器组件 {
                     foreach (string 已准备 in Directory.EnumerateDirectories(缓存目录, "ready-*", SearchOption.TopDirectoryOnly))
                         if (目录完整(已准备, false, 取消)) return 已准备;
                 }
-                报告(更新状态, "正在准备客服系统浏览器内核，需要几十秒到几分钟，请保持网络畅通...");
+                报告(更新状态, "正在准备浏览器内核，需要几十秒到几分钟，请保持网络畅通...");
                 Directory.CreateDirectory(缓存目录);
                 暂存目录 = Path.Combine(缓存目录, ".staging-" + Guid.NewGuid().ToString("N"));
                 string 输出目录 = Path.Combine(暂存目录, "files");
@@ -129,7 +129,7 @@ namespace 浏览器组件 {
                         File.Copy(获取文件路径(可用旧目录, 文件, true), Path.Combine(输出目录, 文件.文件名));
                     }
                 } else {
-                    报告(更新状态, "正在准备客服系统浏览器内核，需要几十秒到几分钟，请保持网络畅通...");
+                    报告(更新状态, "正在准备浏览器内核，需要几十秒到几分钟，请保持网络畅通...");
                     string 包路径 = Path.Combine(暂存目录, 包文件名);
                     await 下载官方包Async(包路径, 取消).ConfigureAwait(false);
                     await 提取白名单Async(包路径, 输出目录, 取消).ConfigureAwait(false);
