@@ -92,7 +92,8 @@ var document = {
             var 执行标识 = 脚本标识;
             if (动作 == "stop") 脚本标识 = null;
             var 网址 = new Uri(地址);
-            引擎.Execute("location.hostname = " + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(网址.Host) + "; location.search = " + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(网址.Query) + ";");
+            var 序列化 = new System.Web.Script.Serialization.JavaScriptSerializer();
+            引擎.Execute("location.hostname = " + 序列化.Serialize(网址.Host) + "; location.search = " + 序列化.Serialize(网址.Query) + ";");
             var 应答 = 引擎.Evaluate(官网配置自动化.创建脚本(配置, 动作, 执行标识)).AsString();
             lock (脚本应答) 脚本应答.Add(动作 + "→" + 应答);
             return Task.FromResult(应答);

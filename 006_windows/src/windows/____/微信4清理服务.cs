@@ -158,8 +158,8 @@ namespace windows.微信清理
         {
             if (!磁盘清理路径安全.路径链没有重解析点(候选.账号根目录, 候选.路径)) return "路径已变化或包含重解析点";
             if (磁盘清理路径安全.路径位于受保护目录(候选.路径, 保护)) return "属于运行中或最近登录的账号";
-            try { File.Delete(候选.路径); return null; }
-            catch (Exception 异常) when (异常 is IOException || 异常 is UnauthorizedAccessException) { return 异常.Message; }
+            var 结果 = 默认磁盘清理后端.删除路径(候选.路径, false);
+            return 结果.已删除 ? null : 结果.错误;
         }
 
         private static long 读取可用字节(微信4扫描结果 扫描结果)
