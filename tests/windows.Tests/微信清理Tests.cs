@@ -119,7 +119,7 @@ public class 微信清理Tests
             Assert.Contains("sleep", 完成.Task.Result.错误);
             Assert.True(File.Exists(缓存));
         }
-        finally { 进程.Kill(); }
+        finally { 进程.Kill(); 进程.WaitForExit(); }
     }
 
     [Fact]
@@ -264,6 +264,7 @@ public class 微信清理Tests
             Assert.EndsWith("sleep", 错误);
             Assert.True(File.Exists(漫游));
             进程.Kill();
+            进程.WaitForExit();
         }
 
         Assert.True(new 出厂微信数据清理服务(无微信(), 环境).尝试执行(out var 无错误), 无错误);

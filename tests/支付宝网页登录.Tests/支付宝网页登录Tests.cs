@@ -9,8 +9,30 @@ using Jint;
 using Xunit;
 using 支付宝网页登录;
 
-public class 支付宝网页登录Tests
+/// <summary>
+/// 所有窗口都在同一个 STA 线程上运行：Mono 的 WindowsFormsSynchronizationContext 把 await 的后续投递给
+/// 进程里第一个界面线程，那个线程必须一直在处理消息。全部测试结束后线程退出。
+/// </summary>
+public sealed class 界面线程 : IDisposable
 {
+    public readonly BlockingCollection<Action> 队列 = new BlockingCollection<Action>();
+    readonly Thread 线程;
+
+    public 界面线程()
+    {
+        线程 = new Thread(() => { foreach (var 动作 in 队列.GetConsumingEnumerable()) 动作(); }) { IsBackground = true };
+        线程.SetApartmentState(ApartmentState.STA);
+        线程.Start();
+    }
+
+    public void Dispose() { 队列.CompleteAdding(); 线程.Join(); }
+}
+
+public class 支付宝网页登录Tests : IClassFixture<界面线程>
+{
+    readonly BlockingCollection<Action> 界面队列;
+    public 支付宝网页登录Tests(界面线程 线程) { 界面队列 = 线程.队列; }
+
     const string 用户 = "2088000000000001";
     const string 应用 = "2021000000000002";
     const string 公钥 = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA";
@@ -104,23 +126,8 @@ var document = {
     static Task<string> 账号应答(string 用户ID) => Task.FromResult(
         "{\"success\":true,\"data\":{\"isLogin\":true,\"userId\":\"" + 用户ID + "\"}}");
 
-    /// <summary>
-    /// 所有窗口都在同一个常驻 STA 线程上运行：Mono 的 WindowsFormsSynchronizationContext 把 await 的后续投递给
-    /// 进程里第一个界面线程，那个线程必须一直在处理消息。
-    /// </summary>
-    static readonly BlockingCollection<Action> 界面队列 = 启动界面线程();
-
-    static BlockingCollection<Action> 启动界面线程()
-    {
-        var 队列 = new BlockingCollection<Action>();
-        var 线程 = new Thread(() => { foreach (var 动作 in 队列.GetConsumingEnumerable()) 动作(); }) { IsBackground = true };
-        线程.SetApartmentState(ApartmentState.STA);
-        线程.Start();
-        return 队列;
-    }
-
     /// <summary>在界面线程上创建并运行窗口（替身也须在该线程创建），直到窗口关闭。</summary>
-    static CookieContainer 运行窗口(Func<官网登录窗口> 创建)
+    CookieContainer 运行窗口(Func<官网登录窗口> 创建)
     {
         CookieContainer 结果 = null;
         Exception 错误 = null;
