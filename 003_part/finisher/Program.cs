@@ -53,10 +53,20 @@ namespace renvonix.系统重装
         {
             var 程序集 = typeof(首次启动程序).Assembly;
             string 元数据(string 键) => 程序集.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == 键)?.Value;
-            var 资源 = new 嵌入资源首次启动安装包资源(程序集, 元数据("InstallerResource") ?? "renvonix-setup.exe", long.Parse(元数据("InstallerBytes") ?? "0", CultureInfo.InvariantCulture), 元数据("InstallerSha256"));
+            // The installer resource is built only when an install is attempted, so --cleanup and the config checks run without one.
+            I首次启动安装包准备器 创建安装包准备器() => new 嵌入资源首次启动安装包准备器(new 嵌入资源首次启动安装包资源(程序集, 元数据("InstallerResource") ?? "renvonix-setup.exe", long.Parse(元数据("InstallerBytes") ?? "0", CultureInfo.InvariantCulture), 元数据("InstallerSha256")));
             string 自身 = 程序集.Location;
-            return new 首次启动本地后端工厂(new 嵌入资源首次启动安装包准备器(资源), new 首次启动进程执行器(), new 首次启动正式程序探测器(),
+            return new 首次启动本地后端工厂(new 按需安装包准备器(创建安装包准备器), new 首次启动进程执行器(), new 首次启动正式程序探测器(),
                 new 首次启动计划任务调度器(new 首次启动计划任务命令执行器(), 自身, System.IO.Path.GetFullPath(配置路径)));
+        }
+
+        private sealed class 按需安装包准备器 : I首次启动安装包准备器
+        {
+            private readonly Func<I首次启动安装包准备器> 创建;
+
+            public 按需安装包准备器(Func<I首次启动安装包准备器> 创建) { this.创建 = 创建; }
+
+            public System.Threading.Tasks.Task 准备Async(string 目标路径, CancellationToken 取消令牌) { return 创建().准备Async(目标路径, 取消令牌); }
         }
     }
 }

@@ -99,7 +99,9 @@ public sealed class 系统重装Tests : IDisposable
     public void 固定脚本_内嵌全部命令类型且验证器只认内嵌版本()
     {
         var 脚本 = 重装命令脚本部署器.读取嵌入脚本();
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, 脚本.Take(3));
         string 文本 = Encoding.UTF8.GetString(脚本);
+        Assert.Contains("Join-Path (Split-Path -Parent $CommandFile)", 文本);
         foreach (var 类型 in Enum.GetNames(typeof(重装命令类型))) Assert.Contains("'" + 类型 + "'", 文本);
         Assert.Contains("allowMissingTarget", 文本);
         new 嵌入资源重装固定脚本验证器().验证(new MemoryStream(脚本));
@@ -205,6 +207,8 @@ public sealed class 系统重装Tests : IDisposable
             Assert.Contains(重装命令类型.验证一次性启动, 类型);
             Assert.Equal(1, 重启.次数);
             Assert.All(执行器.命令, c => Assert.Equal("DISK-1", c.目标磁盘唯一Id));
+            // A second preparation of the same job passes the artifact verifier again.
+            Assert.Equal("job-1", 协调.准备Async(new 重装准备请求 { 账号 = "账号", 机器码 = 42, 下载目录 = 目录 }, CancellationToken.None, null).GetAwaiter().GetResult().任务编号);
         }
     }
 
@@ -251,6 +255,7 @@ public sealed class 系统重装Tests : IDisposable
         File.WriteAllText(程序, "replaced");
         Assert.Throws<InvalidDataException>(() => 首次启动完成证据写入器.验证(配置, "job-1", 程序));
         首次启动完成证据写入器.写入失败终态(配置, "失败\n原因");
+        Assert.Contains("IXLAVIO_REINSTALL_FAILED_BASE64 " + Convert.ToBase64String(Encoding.UTF8.GetBytes("失败 原因")), File.ReadAllText(Path.Combine(目录, "bootstrap.log")));
     }
 
     sealed class 假调度 : I首次启动计划任务调度器
@@ -295,6 +300,16 @@ public sealed class 系统重装Tests : IDisposable
         Assert.False(File.Exists(配置));
         Assert.Contains("取消", 调度.记录);
         Assert.Equal(1, 首次启动程序.运行(new[] { "--config", Path.Combine(目录, "missing.json") }, 工厂, 自身));
+    }
+
+    [Fact]
+    public void 首次启动程序_不内嵌安装包也能清理配置()
+    {
+        string 配置 = 写配置();
+        var 进程 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(首次启动程序).Assembly.Location + "\" --cleanup --config \"" + 配置 + "\"") { UseShellExecute = false });
+        进程.WaitForExit();
+        Assert.Equal(0, 进程.ExitCode);
+        Assert.False(File.Exists(配置));
     }
 
     /// <summary>Points the production config's program path at the test folder.</summary>

@@ -113,10 +113,42 @@ namespace 微信支付宝收款语音播报.系统重装
 
     public sealed class Windows系统重启Api : IWindows系统重启Api
     {
+        private const uint TOKEN_ADJUST_PRIVILEGES = 0x20, TOKEN_QUERY = 0x08, SE_PRIVILEGE_ENABLED = 0x02;
+
         [DllImport("user32.dll", EntryPoint = "ExitWindowsEx", SetLastError = true)]
         private static extern bool 退出Windows(uint 标志, uint 原因);
 
-        public bool ExitWindowsEx(uint 标志, uint 原因) { return 退出Windows(标志, 原因); }
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool OpenProcessToken(IntPtr 进程, uint 访问, out IntPtr 令牌);
+
+        [DllImport("advapi32.dll", EntryPoint = "LookupPrivilegeValueW", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool LookupPrivilegeValue(string 系统名, string 特权名, out long 标识);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool AdjustTokenPrivileges(IntPtr 令牌, bool 全部禁用, ref 令牌特权 新状态, int 长度, IntPtr 旧状态, IntPtr 返回长度);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr 句柄);
+
+        /// <summary>TOKEN_PRIVILEGES with one LUID_AND_ATTRIBUTES.</summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        private struct 令牌特权 { public int 数量; public long 标识; public uint 属性; }
+
+        /// <summary>Windows refuses ExitWindowsEx until SeShutdownPrivilege is enabled in the process token.</summary>
+        public bool ExitWindowsEx(uint 标志, uint 原因) { return 启用关机特权() && 退出Windows(标志, 原因); }
         public int 读取最后错误码() { return Marshal.GetLastWin32Error(); }
+
+        private static bool 启用关机特权()
+        {
+            if (!OpenProcessToken(System.Diagnostics.Process.GetCurrentProcess().Handle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out IntPtr 令牌)) return false;
+            try
+            {
+                var 特权 = new 令牌特权 { 数量 = 1, 属性 = SE_PRIVILEGE_ENABLED };
+                if (!LookupPrivilegeValue(null, "SeShutdownPrivilege", out 特权.标识)) return false;
+                // AdjustTokenPrivileges also succeeds when the privilege is not held; the last error (ERROR_NOT_ALL_ASSIGNED) tells.
+                return AdjustTokenPrivileges(令牌, false, ref 特权, Marshal.SizeOf(typeof(令牌特权)), IntPtr.Zero, IntPtr.Zero) && Marshal.GetLastWin32Error() == 0;
+            }
+            finally { CloseHandle(令牌); }
+        }
     }
 }

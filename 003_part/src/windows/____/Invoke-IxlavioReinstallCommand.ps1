@@ -1,4 +1,4 @@
-# Fixed system-reinstall command runner (Windows PowerShell 5.1). Runs exactly one command read from
+﻿# Fixed system-reinstall command runner (Windows PowerShell 5.1). Runs exactly one command read from
 # the JSON file given by -CommandFile; commandType is a 重装命令类型 name. Exit code 0 means success.
 param([Parameter(Mandatory = $true)][string]$CommandFile)
 $ErrorActionPreference = 'Stop'
@@ -6,7 +6,11 @@ Set-StrictMode -Version 2
 
 $c = [System.IO.File]::ReadAllText($CommandFile, [System.Text.Encoding]::UTF8) | ConvertFrom-Json
 $task = $c.taskDirectory
-$state = { param($name) Join-Path $task $name }
+# The script's own state stays out of the task folder, whose files the artifact verifier checks:
+# it goes to a folder per task beside the command file.
+$stateDirectory = Join-Path (Split-Path -Parent $CommandFile) ('state-' + (Split-Path -Leaf $task))
+$null = New-Item -ItemType Directory -Force -Path $stateDirectory
+$state = { param($name) Join-Path $stateDirectory $name }
 
 function Fail([string]$message) { [Console]::Error.WriteLine($message); exit 2 }
 function Get-TargetDisk {
@@ -34,9 +38,11 @@ function Test-Artifact($root, $a) {
     if ((Get-Item -LiteralPath $file).Length -ne $a.bytes) { return $false }
     return (Get-FileHash -LiteralPath $file -Algorithm SHA256).Hash -eq $a.sha256.ToUpperInvariant()
 }
-function Invoke-Bcd([string[]]$arguments) {
+function Invoke-Bcd([string[]]$arguments, [switch]$AllowFailure) {
+    # Under 'Stop', PowerShell 5.1 turns bcdedit's first stderr line into a terminating error; the exit code decides instead.
+    $ErrorActionPreference = 'Continue'
     $output = & "$env:SystemRoot\System32\bcdedit.exe" @arguments 2>&1
-    if ($LASTEXITCODE -ne 0) { Fail ("bcdedit failed: " + ($output -join ' ')) }
+    if ($LASTEXITCODE -ne 0 -and -not $AllowFailure) { Fail ("bcdedit failed: " + ($output -join ' ')) }
     return ($output -join "`n")
 }
 
@@ -93,8 +99,8 @@ switch ($c.commandType) {
     '撤销一次性启动' {
         $file = & $state 'boot-entry.txt'
         if (-not (Test-Path -LiteralPath $file)) { if ($c.allowMissingTarget) { exit 0 } Fail 'no one-time boot entry recorded' }
-        & "$env:SystemRoot\System32\bcdedit.exe" /deletevalue '{bootmgr}' bootsequence 2>&1 | Out-Null
-        foreach ($id in Get-Content -LiteralPath $file) { if ($id) { & "$env:SystemRoot\System32\bcdedit.exe" /delete $id /f 2>&1 | Out-Null } }
+        $null = Invoke-Bcd @('/deletevalue', '{bootmgr}', 'bootsequence') -AllowFailure
+        foreach ($id in Get-Content -LiteralPath $file) { if ($id) { $null = Invoke-Bcd @('/delete', $id, '/f') -AllowFailure } }
         Remove-Item -LiteralPath $file
     }
     '恢复启动配置' {
