@@ -567,6 +567,10 @@ public class 表达串
                                 源码i = 当前.起始源码i;
                                 恢复栈.Push(new 堆栈信息() { 解析器 = 当前, 返回位置 = 返回位置 });
                                 返回位置 = 执行位置.非的同名串循环;
+                                // The parent's element index is kept as well: terminals matched
+                                // inline after this rule move it on, and the next alternative
+                                // puts it back.
+                                循环栈.Push(当前.当前串子索引);
                                 当前 = new 解析器() { 父解析器 = 当前, 本串 = 指定串子.非.同名串[当前串子索引], 解析树 = 子解析树 };
                                 // The start, the index and the limit are pushed in this order because
                                 // 下一同名串 pops them in reverse order. The start is kept because a
@@ -580,6 +584,7 @@ public class 表达串
                                 跳终点 = 循环栈.Pop();
                                 当前串子索引 = 循环栈.Pop();
                                 当前.起始源码i = 循环栈.Pop();
+                                var 串子位置 = 循环栈.Pop();
                                 // Once the root has succeeded, the remaining alternatives are
                                 // skipped and the stacks just unwind.
                                 if (真)
@@ -587,6 +592,8 @@ public class 表达串
                                     步骤 = 解析步骤.回溯;
                                     break;
                                 }
+                                当前.解析树.子树.RemoveRange(串子位置, 当前.解析树.子树.Count - 串子位置);
+                                当前.当前串子索引 = 串子位置;
                                 指定串子 = 当前.本串[当前.当前串子索引 - 1];
 
                                 当前串子索引++;

@@ -41,6 +41,8 @@ public class 数据库Tests
             Assert.NotNull(SQLiteHelper.主);
             Assert.NotNull(默认.次要);
             Assert.True(File.Exists(Path.Combine(隔离.目录, "数据库", "次要数据库.sqlite")));
+            SQLiteHelper.打开数据库("会员库", null);
+            Assert.True(File.Exists(Path.Combine(隔离.目录, "数据库", "会员库.sqlite")));
         }
         finally { Registry.CurrentUser.DeleteSubKeyTree(@"Software\RALVANEX"); }
     });
@@ -250,8 +252,13 @@ public class 数据库Tests
         隔离.运行(() =>
         {
             表达串.比对(表达串.命名串组.自描述文法);
+            // The second round parses with the grammar the first one built, which puts terminals inline.
+            表达串.比对(表达串.命名串组.自描述文法);
             Assert.Contains("语句串", 表达串.list.Select(x => x.name));
             Assert.Contains("字符区间表达式", 表达串.list.Select(x => x.name));
+            表达串.比对("语句串=A+'x'+B;A='a'|'a'+'x'+'a';B='b';");
+            var 树 = 表达串.命名串组.串.解析器.解析(表达串.list.Find(x => x.name == "语句串"), "axaxb");
+            Assert.Equal(5, 树.end);
         });
     }
 }

@@ -359,7 +359,7 @@ namespace 数据库
         public static SQLiteHelper 打开数据库(string name, string mm)
         {
             SQLiteHelper 数据库;
-            var 数据库文件 = 数据库目录 + "\\" + name + ".sqlite";
+            var 数据库文件 = Path.Combine(数据库目录, name + ".sqlite");
             try
             {
                 数据库 = new SQLiteHelper(数据库文件, SQLiteOpenFlags.ReadWrite);
