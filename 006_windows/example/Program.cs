@@ -14,6 +14,8 @@ static class Program
         if (args.Length > 0 && args[0] == "磁盘") { 磁盘示例(); return; }
         if (args.Length > 1 && args[0] == "微信") { 微信示例(args[1]); return; }
         string 要输入 = args.Length > 0 ? args[0] : "123";
+        // The host program sets the theme font before it opens windows; the caption buttons size themselves from it.
+        renvonix.主题.字体 = new System.Drawing.Font("Microsoft YaHei UI", 10.5f);
         var 主窗口 = new 重绘标题栏窗口类 { Text = "示例", Width = 400, Height = 300 };
         主窗口.Shown += (s, e) =>
         {

@@ -37,10 +37,15 @@ public class 窗口Tests
     {
         界面.运行(() =>
         {
+            var 原字体 = renvonix.主题.字体;
+            // As the host program does, the theme font is set before the window opens.
+            renvonix.主题.字体 = new Font(原字体.FontFamily, 12);
             using (var 窗口 = new 重绘标题栏窗口类 { Size = new Size(400, 300) })
+            try
             {
                 窗口.Show();
                 界面.处理消息();
+                Assert.Equal(窗口.置顶按钮.Width, 窗口.置顶按钮.Height);
                 Assert.Equal(FormBorderStyle.None, 窗口.FormBorderStyle);
                 Assert.Equal(4, 窗口.窗口控制条.Controls.Count);
                 Assert.Equal(窗口.ClientSize.Width - 窗口.Padding.Right, 窗口.窗口控制条.Right);
@@ -50,6 +55,7 @@ public class 窗口Tests
                 窗口.置顶按钮.PerformClick();
                 Assert.False(窗口.TopMost);
             }
+            finally { renvonix.主题.字体 = 原字体; }
         });
     }
 
@@ -133,8 +139,10 @@ public class 窗口Tests
                 var 列表 = new 控件.控件列表 { Padding = new Padding(2) };
                 var 甲 = new 控件.控件 { Height = 10 };
                 var 乙 = new 控件.控件 { Height = 10 };
+                var 丙 = new 控件.控件 { Height = 10 };
                 列表.Controls.Add(甲);
                 列表.Controls.Add(乙);
+                列表.Controls.Add(丙);
                 窗口.Controls.Add(列表);
                 窗口.Shown += (o, e) => 主控件.Height = 40;
                 界面.运行消息循环(窗口);
@@ -143,6 +151,7 @@ public class 窗口Tests
                 Assert.Equal(50, 分隔符.Height);
                 Assert.Equal(new Point(2, 2), 甲.Location);
                 Assert.Equal(甲.Bottom + 甲.Margin.Vertical, 乙.Top);
+                Assert.True(列表.Height >= 丙.Bottom + 2, 列表.Height + " < " + 丙.Bottom);
                 var 标签 = new 无边标签 { Text = "123" };
                 Assert.True(标签.Width > 0);
             }

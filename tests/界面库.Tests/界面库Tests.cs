@@ -62,10 +62,11 @@ public class 界面库Tests
                 var 容器 = new 容器 { 布局方式 = 界面库.控件.区域布局方式.铺满 };
                 var 左按钮 = new 按钮 { 布局方式 = 界面库.控件.区域布局方式.左排列, 缺省区 = new Rectangle(0, 0, 60, 30), 宽度自动 = false, 高度自动 = false };
                 var 按钮 = new 按钮 { 布局方式 = 界面库.控件.区域布局方式.左排列, 缺省区 = new Rectangle(0, 0, 60, 30), 宽度自动 = false, 高度自动 = false };
+                // The usual order: the container is attached first and filled afterwards.
+                根.添加控件(容器);
                 容器.添加控件(左按钮);
                 容器.添加控件(按钮);
                 左按钮.点击 += (s, e) => 点击 += 100;
-                根.添加控件(容器);
                 按钮.点击 += (s, e) => 点击++;
                 // 绘图按子控件次序完成布局，和程序在单击前总会先绘制一样。
                 using (var 画布 = new Bitmap(400, 300))
@@ -83,6 +84,10 @@ public class 界面库Tests
                 Assert.Equal(101, 点击);
                 按钮.设置文本("确定");
                 Assert.Equal("确定", 按钮.文本);
+                // A title re-measured to two lines moves the docked container below it.
+                窗口.标题栏.设置文本("标题\n第二行");
+                Assert.True(窗口.标题栏.占有区域.Height > 标题区.Height);
+                Assert.Equal(窗口.标题栏.占有区域.Bottom, 容器.占有区域.Y);
             }
         });
     }

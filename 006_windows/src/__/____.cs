@@ -14,6 +14,18 @@ namespace 控件
             布局();
         }
 
+        /// <summary>The list's auto size follows the stack that 布局 makes, not one flow row.</summary>
+        public override System.Drawing.Size GetPreferredSize(System.Drawing.Size proposedSize)
+        {
+            int 宽 = 0, 高 = this.Padding.Vertical;
+            foreach (Control 个 in this.Controls)
+            {
+                宽 = System.Math.Max(宽, 个.Width);
+                高 += 个.Height + 个.Margin.Vertical;
+            }
+            return new System.Drawing.Size(宽 + this.Padding.Horizontal, 高);
+        }
+
         private void 布局()
         {
             var 左 = this.Padding.Left;

@@ -137,9 +137,11 @@ namespace 界面库
         public void 清除显示区缓存()
         {
             // Invalidation goes upward, so any change makes every ancestor lay itself out again on
-            // its next read of 占有区域.
+            // its next read of 占有区域. Siblings are laid out in turn from one shared free area, so
+            // all of them are laid out again as well.
             父控件?.清除显示区缓存();
             已布局 = false;
+            if (父控件 != null) foreach (var item in 父控件.子控件s) item.已布局 = false;
         }
 
         /// <summary>
@@ -235,9 +237,14 @@ namespace 界面库
             // The first child starts with the parent's whole size as free space and an empty row
             // area.
             if (index == 0) lastRect = new 可布局区域 { 下区域 = new Rectangle(0, 0, 父控件.Get宽度(), 父控件.Get高度()) };
-            else lastRect = 父控件.子控件s[index - 1].剩余可布局区域;
-            // If the previous sibling has not been laid out yet, or returned early, this control
-            // keeps its old cached area.
+            else
+            {
+                // Reading the previous sibling's area lays it out first, so the area it leaves is
+                // there even when this control is read before it.
+                var 上一个 = 父控件.子控件s[index - 1];
+                _ = 上一个.占有区域;
+                lastRect = 上一个.剩余可布局区域;
+            }
             if (lastRect == null) return;
 
             int width = Get宽度();
@@ -829,7 +836,7 @@ namespace 界面库
             // font lookups can reach the parent.
             控件.父控件 = this;
             子控件s.Add(控件);
-            已布局 = false;
+            清除显示区缓存();
             刷新显示区();
         }
 
