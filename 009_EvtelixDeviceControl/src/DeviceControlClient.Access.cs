@@ -8,6 +8,12 @@ public sealed partial class DeviceControlClient {
     private const long RenewalMarginMilliseconds = 120000;
 
     /// <summary>
+    /// A renewed ticket that already expires within the margin (a device clock ahead of the issuer)
+    /// is renewed again only after this pause, not at once.
+    /// </summary>
+    private const long RenewalPauseMilliseconds = 30000;
+
+    /// <summary>
     /// Presence task of a persistent session: renews the access ticket before it expires, for as
     /// long as the session lasts. A renewed ticket of another purpose (identity) aborts the session
     /// through RecheckAccessPurpose. It never faults or cancels; the result is the keep-link flag,
@@ -20,8 +26,10 @@ public sealed partial class DeviceControlClient {
             string identity; long expirySeconds;
             // A ticket gives its own expiry; the first device token of a run relies on the policy.
             var expiresAt = TryDescribeRenewalTicket(Volatile.Read(ref deviceToken), out identity, out expirySeconds) ? expirySeconds * 1000 : now + policy.AuthenticationRemainingMilliseconds;
+            var renewedBefore = false;
             while (!connection.Stopping.IsCancellationRequested) {
                 var wait = expiresAt - RenewalMarginMilliseconds - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                if (renewedBefore && wait <= 0) wait = RenewalPauseMilliseconds;
                 if (wait > 0) await Task.Delay(TimeSpan.FromMilliseconds(wait), connection.Stopping).ConfigureAwait(false);
                 string renewed;
                 using (var renewal = CancellationTokenSource.CreateLinkedTokenSource(connection.Stopping)) {
@@ -39,6 +47,7 @@ public sealed partial class DeviceControlClient {
                 }
                 identity = renewedIdentity;
                 expiresAt = expirySeconds * 1000;
+                renewedBefore = true;
                 Interlocked.Exchange(ref deviceToken, renewed);
                 Report("授权已续期");
                 // The relay reports the new expiry in its policy.

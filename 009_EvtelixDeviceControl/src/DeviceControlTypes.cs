@@ -185,13 +185,20 @@ namespace Evtelix.DeviceControl
             if (!Directory.Exists(ResultsDirectory)) return new DeviceUpdateResult[0];
             return Directory.GetFiles(ResultsDirectory, "*.json").OrderBy(f => f, StringComparer.Ordinal).Take(128).Select(file =>
             {
-                using (var stream = File.OpenRead(file))
+                try
                 {
-                    var result = (DeviceUpdateResult)new DataContractJsonSerializer(typeof(DeviceUpdateResult)).ReadObject(stream);
-                    result.File = file;
-                    return result;
+                    using (var stream = File.OpenRead(file))
+                    {
+                        var result = (DeviceUpdateResult)new DataContractJsonSerializer(typeof(DeviceUpdateResult)).ReadObject(stream);
+                        result.File = file;
+                        return result;
+                    }
                 }
-            }).ToArray();
+                // A half-written or damaged result is left for a later round; the others are still
+                // reported. (Mono's serializer throws the parse error wrapped in a
+                // TargetInvocationException, so no narrower type is caught.)
+                catch (Exception) { return null; }
+            }).Where(result => result != null).ToArray();
         }
 
         public void Acknowledge(DeviceUpdateResult result)

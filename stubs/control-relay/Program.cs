@@ -102,9 +102,15 @@ public sealed class RelayHub : Hub
 
     private string Token => Context.GetHttpContext()?.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
 
+    /// <summary>
+    /// A wrong device token keeps the link (presence only) but is refused with "unauthorized" on the policy and
+    /// control calls, the refusal the client reads.
+    /// </summary>
+    private void Authorize() { if (settings.ExpiryOf(Token) == null) throw new HubException("unauthorized"); }
+
     public override Task OnConnectedAsync()
     {
-        if (settings.ExpiryOf(Token) == null) { Context.Abort(); return Task.CompletedTask; }
+        if (settings.ExpiryOf(Token) == null) return base.OnConnectedAsync();
         settings.Connections++;
         settings.Tokens.Enqueue(Token);
         return base.OnConnectedAsync();
@@ -130,6 +136,7 @@ public sealed class RelayHub : Hub
 
     public ConnectionPolicy EnableOnDemand()
     {
+        Authorize();
         if (!settings.OnDemand) throw new HubException("unsupported");
         settings.OnDemandCount++;
         Context.Items["onDemand"] = true;
@@ -138,15 +145,17 @@ public sealed class RelayHub : Hub
 
     public object RegisterUpdates()
     {
+        Authorize();
         settings.Registrations++;
         return new { DeviceId = settings.DeviceId, Revision = settings.Revision, Token = Guid.NewGuid().ToString("N") };
     }
 
-    public bool ReportUpdateResult(UpdateResult result) { settings.UpdateResults.Enqueue(result.RequestId); return true; }
+    public bool ReportUpdateResult(UpdateResult result) { Authorize(); settings.UpdateResults.Enqueue(result.RequestId); return true; }
 
     /// <summary>Every reported incident is resolved at once: the receipt goes back to the reporting device.</summary>
     public async Task ReportIncident(IncidentReport report)
     {
+        Authorize();
         settings.Incidents.Enqueue(report.IncidentId);
         await Clients.Caller.SendAsync("IncidentResolved", new { IncidentId = report.IncidentId, DeviceId = settings.DeviceId, State = "resolved" });
     }

@@ -68,14 +68,34 @@ public class 设备控制Tests
     }
 
     [Fact]
+    public void 续期票据仍在余量内_不立即再续期()
+    {
+        using (var r = new 中继("--expires-in 121000"))
+        using (var stop = new CancellationTokenSource())
+        {
+            var 状态 = new ConcurrentQueue<string>();
+            int 续期 = 0;
+            // 设备时钟比签发方快：续期得到的票据在本机看来一百秒后到期，已在续期余量内。
+            string 新票据 = 票据("ixlavio-mobile-device-v1", DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 500);
+            var client = new DeviceControlClient(选项(r), 状态.Enqueue) { RenewAccessToken = t => { Interlocked.Increment(ref 续期); return Task.FromResult(新票据); } };
+            var run = client.RunAsync(stop.Token);
+            Assert.True(中继.等到(() => 状态.Contains("授权已续期")));
+            Thread.Sleep(2000);
+            Assert.Equal(1, 续期);
+            stop.Cancel();
+            run.Wait(10000);
+        }
+    }
+
+    [Fact]
     public void 续期票据用途变化_通知并重新连接()
     {
         using (var r = new 中继("--expires-in 121000"))
         using (var stop = new CancellationTokenSource())
         {
             long 现在 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            // 第一张票据很快到期，续期得到的是另一用途的票据。
-            var 票据们 = new Queue<string>(new[] { 票据("ixlavio-mobile-device-v1", 现在 - 590), 票据("ixlavio-operations-device-v1", 现在) });
+            // 第一张票据过续期余量两秒后到期，再续期得到的是另一用途的票据。
+            var 票据们 = new Queue<string>(new[] { 票据("ixlavio-mobile-device-v1", 现在 - 478), 票据("ixlavio-operations-device-v1", 现在) });
             int 通知 = 0;
             var 状态 = new ConcurrentQueue<string>();
             var client = new DeviceControlClient(选项(r), 状态.Enqueue)
@@ -108,6 +128,22 @@ public class 设备控制Tests
             feature.AcceptResolvedReceipt(new IncidentReceipt { IncidentId = Guid.NewGuid().ToString("D"), DeviceId = "other", State = "resolved" }, "device-1", () => { }, s => { });
             Thread.Sleep(6000);
             Assert.Single(回执);
+            stop.Cancel();
+            run.Wait(10000);
+        }
+    }
+
+    [Fact]
+    public void 设备令牌错误_中继以unauthorized拒绝()
+    {
+        using (var r = new 中继("--device-token other-token"))
+        using (var stop = new CancellationTokenSource())
+        {
+            var 状态 = new ConcurrentQueue<string>();
+            var feature = new IncidentControlFeature(() => "[{\"incidentId\":\"" + Guid.NewGuid().ToString("D") + "\",\"kind\":\"printer\",\"message\":\"缺纸\"}]", s => { });
+            var run = new DeviceControlClient(选项(r), 状态.Enqueue, null, feature).RunAsync(stop.Token);
+            Assert.True(中继.等到(() => 状态.Contains("故障上报待续：HubException:unauthorized")), string.Join("\n", 状态));
+            Assert.Contains("\"incidents\":[]", r.状态());
             stop.Cancel();
             run.Wait(10000);
         }
@@ -166,6 +202,14 @@ public class 设备控制Tests
         Assert.False(NativeUpdateCheckException.需要持久阻断(1));
         Assert.Equal("NativeUpdateCheckException:native_3021", DeviceControlClient.FailureCode(new NativeUpdateCheckException(3021, null, 5)));
         Assert.False(new LauncherUpdateBridge(Path.Combine(Path.GetTempPath(), "none.exe"), Path.GetTempPath()).Supported);
+        // 结果目录里一个半写的文件不挡住其他结果。
+        var 桥 = new LauncherUpdateBridge(null, Path.Combine(Path.GetTempPath(), "upd-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(桥.ResultsDirectory);
+        File.WriteAllText(Path.Combine(桥.ResultsDirectory, "a.json"), "{\"requestId\":\"req-a\",\"revision\":1,\"status\":\"installed\"}");
+        File.WriteAllText(Path.Combine(桥.ResultsDirectory, "b.json"), "{\"requestId\":\"req-");
+        File.WriteAllText(Path.Combine(桥.ResultsDirectory, "c.json"), "{\"requestId\":\"req-c\",\"revision\":2,\"status\":\"failed\"}");
+        Assert.Equal(new[] { "req-a", "req-c" }, 桥.ReadResults().Select(x => x.RequestId));
+        Directory.Delete(Path.GetDirectoryName(桥.ResultsDirectory), true);
     }
 
     [Fact]
