@@ -10,10 +10,11 @@ static class Program
     /// </summary>
     static void Main(string[] args)
     {
+        if (args.Length == 0) { Console.WriteLine("用法：Calbetia.AudioPlayback.Example.exe 文件.wav"); return; }
         using (var reader = new WaveFileReader(args[0]))
         {
             var source = reader.WaveFormat;
-            var format = new AudioFormat(source.SampleRate, source.BitsPerSample, source.Channels);
+            var format = new AudioFormat(source.SampleRate, source.BitsPerSample, source.Channels, (int)source.Encoding);
             Console.WriteLine("原格式: {0} Hz, {1} 位, {2} 声道", format.SampleRate, format.BitsPerSample, format.Channels);
             var converter = new AudioPcmConverter();
             var policy = new AdaptiveVolumePolicy(new AdaptiveVolumeOptions());

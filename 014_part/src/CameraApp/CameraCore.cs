@@ -127,6 +127,12 @@ namespace CameraApp
                 CameraCaptureClient.Shared.ReportFrame(connection);
                 using (var stream = new MemoryStream(data.Jpeg)) return new Bitmap(stream);
             }
+            catch (TimeoutException)
+            {
+                // The proxy's own timeout (the helper did not answer) counts like a "timeout" reply.
+                Coordinator.TryActivate(_moniker, Interlocked.Increment(ref _consecutiveTimeouts));
+                return null;
+            }
             catch (Exception error)
             {
                 CaptureIssue = CameraCaptureIssue.FromException(error);
