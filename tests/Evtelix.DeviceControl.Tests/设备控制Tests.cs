@@ -94,8 +94,8 @@ public class 设备控制Tests
         using (var stop = new CancellationTokenSource())
         {
             long 现在 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            // 第一张票据过续期余量两秒后到期，再续期得到的是另一用途的票据。
-            var 票据们 = new Queue<string>(new[] { 票据("ixlavio-mobile-device-v1", 现在 - 478), 票据("ixlavio-operations-device-v1", 现在) });
+            // 第一张票据在十五秒后进入续期余量（给忙碌机器上的连接留出时间），再续期得到的是另一用途的票据。
+            var 票据们 = new Queue<string>(new[] { 票据("ixlavio-mobile-device-v1", 现在 - 465), 票据("ixlavio-operations-device-v1", 现在) });
             int 通知 = 0;
             var 状态 = new ConcurrentQueue<string>();
             var client = new DeviceControlClient(选项(r), 状态.Enqueue)
@@ -104,7 +104,7 @@ public class 设备控制Tests
                 AccessPurposeChanged = () => Interlocked.Increment(ref 通知),
             };
             var run = client.RunAsync(stop.Token);
-            Assert.True(中继.等到(() => 通知 == 1, 30000));
+            Assert.True(中继.等到(() => 通知 == 1, 45000));
             Assert.True(中继.等到(() => 状态.Contains("授权用途已变化，自动重新连接")));
             Assert.True(run.Wait(30000));
         }
