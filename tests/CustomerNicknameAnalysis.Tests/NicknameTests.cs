@@ -18,6 +18,7 @@ public class NicknameTests
         Assert.True(结果.姓名已过滤);
         Assert.Equal("张**", 结果.可显示昵称);
         Assert.Equal("张", 结果.可播报昵称);
+        Assert.Equal("韓", 顾客称呼分析器.分析("韓梅梅").可播报昵称);
     }
 
     [Fact]
