@@ -29,9 +29,10 @@ public static class RegHelper
                 }
                 if (路径.EndsWith(".exe")) return 路径;
 
-                // CreateDirectory creates the folder if it is missing, so a stale InstallLocation
-                // leaves an empty directory behind and falls through to the no-exe path.
-                var di = System.IO.Directory.CreateDirectory(路径);
+                // A stale InstallLocation whose folder is missing or unreadable is treated as
+                // undecidable.
+                if (!System.IO.Directory.Exists(路径)) return null;
+                var di = new System.IO.DirectoryInfo(路径);
                 var 预期文件名 = di.Name;
                 // First guess is an exe named after the folder, e.g. C:\Apps\Foo gives
                 // C:\Apps\Foo\Foo.exe.
