@@ -61,8 +61,9 @@ public class NtpClient {
         if (ipAddresses == null || ipAddresses.Length == 0) {
             throw new ArgumentException("无法解析NTP服务器地址。", nameof(ntp服务器));
         }
-        // Only the first resolved address is tried, on the standard NTP port 123.
-        IPEndPoint ipep = new IPEndPoint(ipAddresses[0], 123);
+        // The socket is IPv4-only, so only the first IPv4 address is tried, on the standard NTP
+        // port 123.
+        IPEndPoint ipep = new IPEndPoint(Array.Find(ipAddresses, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
         return 获取网络时间(ipep, out 接收瞬间的本地时间);
     }
 

@@ -30,8 +30,8 @@ public class NtpTimeSync {
 
             // DNS解析NTP服务器地址
             IPAddress[] addresses = Dns.GetHostEntry(ntpServer).AddressList;
-            // The socket is IPv4-only, so an IPv6 first address makes Connect fail.
-            IPEndPoint ipEndPoint = new IPEndPoint(addresses[0], 123);
+            // The socket is IPv4-only, so the first IPv4 address is used.
+            IPEndPoint ipEndPoint = new IPEndPoint(Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
 
             // 使用UDP发送请求
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
