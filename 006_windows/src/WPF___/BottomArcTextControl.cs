@@ -200,9 +200,9 @@ namespace WPF控件库
             // right.
             for (int i = chars.Length - 1; i >= 0; i--)
             {
-                // Skipping the spacing for the first-placed index matches how total was summed, so
+                // Skipping the spacing for the last-placed index matches how total was summed, so
                 // the last glyph ends exactly at startAngle + totalAngle.
-                double charAdvance = widths[i] + (i == chars.Length - 1 ? 0 : LetterSpacing);
+                double charAdvance = widths[i] + (i == 0 ? 0 : LetterSpacing);
                 // Each glyph is placed by its centre, half its width into its own slot.
                 double posInArc = accum + widths[i] / 2.0;
                 double theta = startAngle + (posInArc / r);
