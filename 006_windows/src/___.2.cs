@@ -580,8 +580,14 @@ public class PropertyGridCn : PropertyGrid
         // 获得字段集合
         FieldInfo finfo = targetType.GetField("browsable",
             BindingFlags.Instance | BindingFlags.NonPublic);
+        Attribute attr = collection[targetType];
+        // 共享的静态实例不能修改
+        if (ReferenceEquals(attr, BrowsableAttribute.Default) ||
+            ReferenceEquals(attr, BrowsableAttribute.Yes) ||
+            ReferenceEquals(attr, BrowsableAttribute.No))
+            return;
         // 设置此属性
-        finfo.SetValue(collection[targetType], visible);
+        finfo.SetValue(attr, visible);
     }
     protected override void OnClientSizeChanged(EventArgs e)
     {
