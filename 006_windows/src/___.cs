@@ -308,8 +308,12 @@ public class 竖分割线 : 分隔符标签
 public class 分隔符标签 : Label
 {
     Control? 主控件;
+    Control? 父控件;
     protected override void OnParentChanged(EventArgs e)
     {
+        if (父控件 != null)
+            父控件.ControlAdded -= Parent_ControlChanged;
+        父控件 = Parent;
         if (Parent != null)
             Parent.ControlAdded += Parent_ControlChanged;
         base.OnParentChanged(e);
