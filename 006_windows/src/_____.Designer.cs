@@ -186,7 +186,7 @@ public partial class 文本编辑器 {
         int 目标字符坐标x;//尽可能靠近的目标字符坐标x
         List<记录> 记录s;
         List<记录> 被撤销 = new List<记录>();
-        string[] 文本行s = null;
+        string[] 文本行s = { "" };
         public My编辑框() {
             记录s = new List<记录>();
             BackColor = Color.White;
@@ -334,7 +334,7 @@ public partial class 文本编辑器 {
             被撤销.Clear();
             return _d;
         }
-        public override string Text { get => base.Text; set { 输入(value); } }
+        public override string Text { get => base.Text; set { 选择(0, base.Text.Length); 输入(value ?? ""); SLen = 0; } }
         public void 输入(string 文本) {
             var _d = Add();
             _d.文本 = 文本.Replace("\r\n", "\r");
