@@ -136,7 +136,7 @@ namespace windows.微信清理 {
                 结果.Add(完整路径);
                 return true;
             }
-            catch (System.Exception 异常) when (异常 is System.ArgumentException || 异常 is System.IO.IOException || 异常 is System.Security.SecurityException) {
+            catch (System.Exception 异常) when (异常 is System.ArgumentException || 异常 is System.IO.IOException || 异常 is System.UnauthorizedAccessException || 异常 is System.Security.SecurityException) {
                 错误 = "微信数据目录检查失败：" + 异常.Message;
                 return false;
             }
