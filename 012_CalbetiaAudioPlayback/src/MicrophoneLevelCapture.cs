@@ -244,38 +244,40 @@ namespace Calbetia.AudioPlayback
             {
                 if (!ReferenceEquals(current, session) || !ReferenceEquals(session.Device, device) ||
                     session.Generation != generation || session.StopRequested) return;
-                for (int i = 0; i < frames * 2; i += 2)
+            }
+            for (int i = 0; i < frames * 2; i += 2)
+            {
+                // Little-endian signed 16-bit mono PCM, matching the format recorded at
+                // session start.
+                short sample = (short)(buffer[i] | (buffer[i + 1] << 8));
+                sum += sample;
+                sumOfSquares += (double)sample * sample;
+                nonZero |= sample != 0;
+            }
+            double mean = sum / frames;
+            // The level is the standard deviation, so DC offset is removed. The clamp to 0
+            // absorbs rounding error that could make the variance slightly negative.
+            double deviation = Math.Sqrt(Math.Max(0, sumOfSquares / frames - mean * mean));
+            // The level is floored at 1e-6 full scale, which is -120 dB, so silence never
+            // produces negative infinity. Example: a deviation of 3277 gives about -20 dB.
+            Invoke(Level, new MicrophoneLevel(20 * Math.Log10(Math.Max(deviation / 32768.0, 0.000001)), nonZero, frames));
+            var frameHandler = PcmFrame;
+            // Rechecked because a Level subscriber may have called Stop re-entrantly on this
+            // same thread.
+            bool stillCurrent;
+            lock (gate) stillCurrent = session.Generation == generation && !session.StopRequested;
+            if (frameHandler != null && stillCurrent)
+            {
+                try
                 {
-                    // Little-endian signed 16-bit mono PCM, matching the format recorded at
-                    // session start.
-                    short sample = (short)(buffer[i] | (buffer[i + 1] << 8));
-                    sum += sample;
-                    sumOfSquares += (double)sample * sample;
-                    nonZero |= sample != 0;
+                    // The frame wraps the device's buffer, which stays valid only during this
+                    // callback.
+                    Invoke(frameHandler, new AudioPcmFrame(session.Format, buffer, 0,
+                        frames * 2, AcousticClock.Milliseconds));
                 }
-                double mean = sum / frames;
-                // The level is the standard deviation, so DC offset is removed. The clamp to 0
-                // absorbs rounding error that could make the variance slightly negative.
-                double deviation = Math.Sqrt(Math.Max(0, sumOfSquares / frames - mean * mean));
-                // The level is floored at 1e-6 full scale, which is -120 dB, so silence never
-                // produces negative infinity. Example: a deviation of 3277 gives about -20 dB.
-                Invoke(Level, new MicrophoneLevel(20 * Math.Log10(Math.Max(deviation / 32768.0, 0.000001)), nonZero, frames));
-                var frameHandler = PcmFrame;
-                // Rechecked because a Level subscriber may have called Stop re-entrantly on this
-                // same thread.
-                if (frameHandler != null && session.Generation == generation && !session.StopRequested)
+                catch
                 {
-                    try
-                    {
-                        // The frame wraps the device's buffer, which stays valid only during this
-                        // callback.
-                        Invoke(frameHandler, new AudioPcmFrame(session.Format, buffer, 0,
-                            frames * 2, AcousticClock.Milliseconds));
-                    }
-                    catch
-                    {
-                        // 声学分析是尽力而为能力。
-                    }
+                    // 声学分析是尽力而为能力。
                 }
             }
         }

@@ -100,6 +100,9 @@ public class 音频Tests
         var 采集 = new MicrophoneLevelCapture(工厂);
         var 电平 = new List<MicrophoneLevel>(); var 帧 = new List<AudioPcmFrame>(); var 失败 = new List<MicrophoneCaptureFailure>();
         采集.Level += 电平.Add; 采集.PcmFrame += 帧.Add; 采集.Failed += 失败.Add;
+        // A subscriber that waits on another thread reading IsRunning must not deadlock.
+        var 运行状态已读 = new List<bool>();
+        采集.Level += _ => 运行状态已读.Add(Task.Run(() => 采集.IsRunning).Wait(5000));
         采集.Start();
         Assert.Equal(new[] { 16000, 44100 }, 工厂.设备.Select(d => d.采样率).ToArray());
         Assert.True(采集.IsRunning);
@@ -110,6 +113,7 @@ public class 音频Tests
         Assert.Equal(44100, 帧.Single().Format.SampleRate);
         工厂.设备[1].送数据(new byte[882]);
         Assert.False(电平[1].NonZero);
+        Assert.DoesNotContain(false, 运行状态已读);
         采集.Stop();
         Assert.True(采集.StopCompletion.Wait(5000));
         Assert.True(工厂.设备[1].已释放);
