@@ -30,8 +30,8 @@ namespace 浏览器组件
         private string 自有配置名;
         private 客服辅助窗 辅助窗;
         /// <summary>
-        /// Set to 1 only once the core view has all restrictions and handlers attached, and reset
-        /// to 0 on dispose or on a renderer process failure.
+        /// Set to 1 only once the core view has all restrictions and handlers attached, reset
+        /// to 0 on dispose, and set to 2 on a process failure so that a reload can restore it to 1.
         /// </summary>
         private int 就绪;
         private int 已释放;
@@ -141,6 +141,7 @@ namespace 浏览器组件
 
         public void 重新加载()
         {
+            Interlocked.CompareExchange(ref 就绪, 1, 2);
             打开地址(客服导航规则.客服页面);
         }
 
@@ -374,7 +375,7 @@ namespace 浏览器组件
         {
             try
             {
-                Volatile.Write(ref 就绪, 0);
+                Interlocked.CompareExchange(ref 就绪, 2, 1);
                 触发提示("客服浏览器中断，请点重新加载");
             }
             catch { }
