@@ -1178,7 +1178,7 @@ namespace 数据库
 
         public object 查找(Type tp, string 条件)
         {
-            return Query(tp, @"select * from " + tp.Name + " where " + 条件 + " limit 0,1");
+            return Query(tp, @"select * from " + tp.Name + " where " + 条件 + " limit 0,1").FirstOrDefault();
         }
 
         public T 查找值<T>(string 表名称, string 条件字段, object 条件值, string 返回字段)

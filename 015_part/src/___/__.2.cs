@@ -523,7 +523,7 @@ namespace 数据库
         }
         public static object 查找(Type tp, string 条件)
         {
-            return Query (tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1");
+            return Query (tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1").FirstOrDefault();
         }
         public static T sqlTo<T>(Type tp, string sql,Func<IEnumerable<object>> 缺省初始化 = null)
         {           
