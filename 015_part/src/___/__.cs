@@ -438,14 +438,14 @@ namespace 数据库
                                         ulong 整数 = (ulong)属性值;
                                         比较 = bs => BitConverter.ToUInt64(bs, 0) > 整数;
                                     }
-                                    else if (属性值 is short || 属性值 is char)
+                                    else if (属性值 is short)
                                     {
                                         short 整数 = (short)属性值;
                                         比较 = bs => BitConverter.ToInt16(bs, 0) > 整数;
                                     }
-                                    else if (属性值 is ushort)
+                                    else if (属性值 is ushort || 属性值 is char)
                                     {
-                                        ushort 整数 = (ushort)属性值;
+                                        ushort 整数 = 属性值 is char ? (char)属性值 : (ushort)属性值;
                                         比较 = bs => BitConverter.ToUInt16(bs, 0) > 整数;
                                     }
                                     else if (属性值 is byte)
@@ -514,14 +514,14 @@ namespace 数据库
                                         ulong 整数 = (ulong)属性值;
                                         比较 = bs => BitConverter.ToUInt64(bs, 0) < 整数;
                                     }
-                                    else if (属性值 is short || 属性值 is char)
+                                    else if (属性值 is short)
                                     {
                                         short 整数 = (short)属性值;
                                         比较 = bs => BitConverter.ToInt16(bs, 0) < 整数;
                                     }
-                                    else if (属性值 is ushort)
+                                    else if (属性值 is ushort || 属性值 is char)
                                     {
-                                        ushort 整数 = (ushort)属性值;
+                                        ushort 整数 = 属性值 is char ? (char)属性值 : (ushort)属性值;
                                         比较 = bs => BitConverter.ToUInt16(bs, 0) < 整数;
                                     }
                                     else if (属性值 is byte)
@@ -587,14 +587,14 @@ namespace 数据库
                                         ulong 整数 = (ulong)属性值;
                                         比较 = bs => BitConverter.ToUInt64(bs, 0) >= 整数;
                                     }
-                                    else if (属性值 is short || 属性值 is char)
+                                    else if (属性值 is short)
                                     {
                                         short 整数 = (short)属性值;
                                         比较 = bs => BitConverter.ToInt16(bs, 0) >= 整数;
                                     }
-                                    else if (属性值 is ushort)
+                                    else if (属性值 is ushort || 属性值 is char)
                                     {
-                                        ushort 整数 = (ushort)属性值;
+                                        ushort 整数 = 属性值 is char ? (char)属性值 : (ushort)属性值;
                                         比较 = bs => BitConverter.ToUInt16(bs, 0) >= 整数;
                                     }
                                     else if (属性值 is byte)
@@ -660,14 +660,14 @@ namespace 数据库
                                         ulong 整数 = (ulong)属性值;
                                         比较 = bs => BitConverter.ToUInt64(bs, 0) <= 整数;
                                     }
-                                    else if (属性值 is short || 属性值 is char)
+                                    else if (属性值 is short)
                                     {
                                         short 整数 = (short)属性值;
                                         比较 = bs => BitConverter.ToInt16(bs, 0) <= 整数;
                                     }
-                                    else if (属性值 is ushort)
+                                    else if (属性值 is ushort || 属性值 is char)
                                     {
-                                        ushort 整数 = (ushort)属性值;
+                                        ushort 整数 = 属性值 is char ? (char)属性值 : (ushort)属性值;
                                         比较 = bs => BitConverter.ToUInt16(bs, 0) <= 整数;
                                     }
                                     else if (属性值 is byte)
