@@ -75,7 +75,7 @@ namespace 数据库.抽象
         int 编号;
         int 引用数量;
         byte[] bytes;
-        static List<值编号> list;
+        static List<值编号> list = new List<值编号>();
         /// <summary>
         /// Interns values by their serialized bytes, so equal values share one number and bump its
         /// reference count.
@@ -89,6 +89,7 @@ namespace 数据库.抽象
                 // The number is the list count at creation, so numbers stay dense only while
                 // entries are never removed.
                 b = new 值编号 { bytes = bs, 编号 = list.Count };
+                list.Add(b);
             }
             b.引用数量 ++;
             return b.编号;
@@ -107,7 +108,7 @@ namespace 数据库.抽象
     }
     class log
     {
-        static List<log> list;
+        static List<log> list = new List<log>();
         int 对象编号;
         int 属性编号;
         int 值编号;
