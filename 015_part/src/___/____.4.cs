@@ -44,7 +44,8 @@ namespace 数据库
         public object 查询(string 返回值属性名, Type 返回值类型, int 数组编号)
         {
             var aa = 集合.GetToList();
-            aa = 排序(aa, 排序信息.属性名称, 排序信息.属性类型,排序信息.降序排序);
+            if (排序信息 != null && 排序信息.属性名称 != null)
+                aa = 排序(aa, 排序信息.属性名称, 排序信息.属性类型,排序信息.降序排序);
             // Sorts the whole matching set on every call, then indexes it; an out-of-range 数组编号
             // throws IndexOutOfRangeException.
             int 行编号 = aa.ToArray()[数组编号];
