@@ -5,7 +5,7 @@ namespace 数据库
 {
     public class z
     {
-        static List<z> zs;
+        static List<z> zs = new List<z>();
         public object 所属对象;
         public int 对象版本号;
         public 值<string> 属性名称;
@@ -41,7 +41,7 @@ namespace 数据库
             public int 变量号;
             public 值<object> 值;
         }
-        public static List<log> logs;
+        public static List<log> logs = new List<log>();
 
         public int 变量号;
         void 设置值(int 变量号)
@@ -71,7 +71,7 @@ namespace 数据库
     }
     class 对象
     {
-        List<属性值> 属性s;
+        List<属性值> 属性s = new List<属性值>();
         class 属性值
         {
             public 值<string> 属性名称;
