@@ -7,14 +7,13 @@ public static class EnumerableExtensions
 {
     public static int IndexOf<T>(this IEnumerable<T> obj, T value)
     {
-        // Gives the index of the last matching element, or -1 when there is none. Max throws
-        // InvalidOperationException on an empty sequence, and this line throws
-        // NullReferenceException when an element is null.
-        return obj.Select((a, i) => a.Equals(value) ? i : -1).Max();
+        // Gives the index of the first matching element, or -1 when there is none. This line
+        // throws NullReferenceException when an element is null.
+        return obj.Select((a, i) => a.Equals(value) ? i : -1).Where(i => i >= 0).DefaultIfEmpty(-1).First();
     }
     public static int IndexOf<T>(this IEnumerable<T> obj, T value, IEqualityComparer<T> comparer)
     {
-        return obj.Select((a, i) => comparer.Equals(a, value) ? i : -1).Max();
+        return obj.Select((a, i) => comparer.Equals(a, value) ? i : -1).Where(i => i >= 0).DefaultIfEmpty(-1).First();
     }
 }
 public class 数值集合
@@ -106,7 +105,9 @@ public class 数值集合
             var item = list[i];
             if (min >= item.Min)
             {
-                if (min == item.Min)
+                if (min == item.Min && min == item.Max)
+                    list.RemoveAt(i);
+                else if (min == item.Min)
                     item.Min++;
                 else if (min == item.Max)
                     item.Max--;
@@ -230,9 +231,9 @@ public class 数值集合
             i++;
         }
         // Either no interval reaches min, or the new range ends before the found interval starts.
-        // Touching on the right counts as "before" here, which is why line 222 handles max ==
+        // Touching on the right is not "before" here; the branch below handles max ==
         // tmp.Min - 1 separately.
-        if (tmp == null || max < tmp.Min)
+        if (tmp == null || (long)max + 1 < tmp.Min)
         {
             list.Insert(i, new 整数区间 { Min = min, Max = max });
         }
@@ -366,10 +367,11 @@ public class 数值集合Array
         ulong current;
         unchecked
         {
-            // Uses the same shift as Add, but there is no length check here. An index whose bit
-            // lies past the allocated words throws IndexOutOfRangeException.
+            // Uses the same shift as Add. A bit at or past the current length has never been
+            // set, so it reads as absent.
             current = (ulong)index - 0xFFFFFFFF80000000uL;
         }
+        if (current >= m_length) return false;
         return (m_array[current / 32] & (1 << (int)(current % 32))) != 0;
     }
 

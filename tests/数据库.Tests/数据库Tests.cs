@@ -223,6 +223,10 @@ public class 数据库Tests
         Assert.Equal(new[] { 1, 2, 3, 4, 7 }, a.取并集(b).ToList().ToArray());
         a.Remove(2);
         Assert.Equal(new[] { 1, 3, 7 }, a.ToList().ToArray());
+        a.Remove(7);
+        Assert.Equal(2, a.list.Count);
+        Assert.Single(new 数值集合(new[] { 3, 2, 1 }).list);
+        Assert.False(new 数值集合Array(0).Get(5));
         Assert.Equal(5, 数据包.整数加法(2, 3));
     }
 
