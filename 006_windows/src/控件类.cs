@@ -328,15 +328,15 @@ public class 分隔符标签 : Label
     }
     void Parent_ControlChanged(object? sender, ControlEventArgs e)
     {
-        // The update is deferred to idle time, so a burst of ControlAdded events runs NewMethod
+        // The update is deferred to idle time, so a burst of ControlAdded events runs 跟随主控件
         // once, after the parent's child list has settled.
-        if (!窗口类.添加唯一空闲执行(NewMethod))
+        if (!窗口类.添加唯一空闲执行(跟随主控件))
         {
 
         }
     }
 
-    private void NewMethod()
+    private void 跟随主控件()
     {
         var 新主控件 = Get主控件();
         // A null result keeps the current subscriptions, unlike 分割线, which detaches.
