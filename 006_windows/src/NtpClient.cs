@@ -34,14 +34,14 @@ public class NtpClient {
                          ((ulong)ntpData[38] << 8) | (ulong)ntpData[39];
         // 转换为毫秒数
          ulong serverMs = intPart * 1000 + (fracPart * 1000) / 0x100000000L;
-        DateTime serverTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds((double)serverMs);
+        DateTime serverTime = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(serverMs);
         // 解析服务器发送时间 T3
         ulong intPart1 = ((ulong)ntpData[40] << 24) | ((ulong)ntpData[41] << 16) | 
                          ((ulong)ntpData[42] << 8) | (ulong)ntpData[43];
         ulong fracPart1 = ((ulong)ntpData[44] << 24) | ((ulong)ntpData[45] << 16) | 
                           ((ulong)ntpData[46] << 8) | (ulong)ntpData[47];
          ulong serverMs1 = intPart1 * 1000 + (fracPart1 * 1000) / 0x100000000L;
-        DateTime serverTime1 = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds((double)serverMs1);
+        DateTime serverTime1 = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(serverMs1);
         // 计算时钟偏移量 (NTP 算法)
         DateTime t3 = t0 + sw.Elapsed; // 接收瞬间对应的 UTC 时间
         TimeSpan sendDelay = serverTime - t0;

@@ -138,7 +138,7 @@ public class 无边标签 : Label
         // The text is shifted up by the top trim so the trimmed glyphs line up with the shrunken
         // control bounds.
         textPoint.Y -= 顶部空白高度;
-        TextRenderer.DrawText((IDeviceContext)e.Graphics, this.Text, this.Font, textPoint, this.ForeColor, 控件类.textFormatFlags);
+        TextRenderer.DrawText(e.Graphics, this.Text, this.Font, textPoint, this.ForeColor, 控件类.textFormatFlags);
     }
 
     /// <summary>

@@ -167,7 +167,7 @@ namespace 数据库
             Console.WriteLine("【ulong】类型转化为【8】个字节：" + String.Join<byte>(",", ulongb));
             byte[] doubleb = BitConverter.GetBytes(12345678.40625);
             Console.WriteLine("【double】类型转化为【8】个字节：" + String.Join<byte>(",", doubleb));
-            decimal v = new decimal(-1395630315, 28744523, 0, false, (byte)9);
+            decimal v = new decimal(-1395630315, 28744523, 0, false, 9);
             int[] decimalInt = Decimal.GetBits(v);
             Console.WriteLine("【decimal】类型转化为【4】个整数【int】：" + String.Join<int>(",", decimalInt));
             var decimalb = decimalInt.SelectMany(element => BitConverter.GetBytes(element));

@@ -34,7 +34,7 @@ namespace 数据库
                     fixed (byte* d = b.值)
                         if (*((int*)d) == 值) return b.编号;
             }
-            return New(ByteConvertHelper.ToBytes((object)值)).编号;
+            return New(ByteConvertHelper.ToBytes(值)).编号;
         }
         public static int 取编号(byte[] 值)
         {

@@ -1127,7 +1127,7 @@ namespace 数据库
             {
                 this.对象号 = 对象号;
                 this.T属性 = Put记录.实体属性.Get(属性名, 值bytes);
-                this.实体属性号 = (int)this.T属性.编号;
+                this.实体属性号 = this.T属性.编号;
             }
             [SQLite.PrimaryKey]
             public int 时间号
