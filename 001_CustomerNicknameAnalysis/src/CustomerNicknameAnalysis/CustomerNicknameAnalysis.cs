@@ -115,7 +115,7 @@ namespace CustomerNicknameAnalysis
                     break;
                 }
                 元素.Add(new 文本范围(起点, 位置 - 起点));
-                if (元素.Count > 128) return null;
+                if (元素.Count > 固化规则数据.最大文本元素) return null;
             }
             return 元素.ToArray();
         }
@@ -153,7 +153,7 @@ namespace CustomerNicknameAnalysis
     {
         internal static string 清理显示(string 原文)
         {
-            if (string.IsNullOrEmpty(原文) || 原文.Length > 512 || 昵称扫描器.分解元素(原文) == null) return null;
+            if (string.IsNullOrEmpty(原文) || 原文.Length > 固化规则数据.最大字符数 || 昵称扫描器.分解元素(原文) == null) return null;
             var sb = new StringBuilder(原文.Length);
             for (var i = 0; i < 原文.Length; i++)
             {
@@ -290,16 +290,16 @@ namespace CustomerNicknameAnalysis
 
         private static string 选择中文主体(string 文本, bool 允许截断)
         {
-            if (文本.Length <= 6) return 文本;
+            if (文本.Length <= 固化规则数据.最大中文播报字数) return 文本;
             foreach (var 词头 in 否定开头) if (文本.StartsWith(词头, StringComparison.Ordinal)) return string.Empty;
             var 公司匹配 = 公司.Match(文本); if (公司匹配.Success) return 公司匹配.Groups["字号"].Value;
             var 广告匹配 = 广告主体.Match(文本); if (广告匹配.Success && !规则词汇.是普通词(广告匹配.Groups["字号"].Value)) return 广告匹配.Groups["字号"].Value;
             var 业务匹配 = 业务项目.Match(文本); if (业务匹配.Success) return 业务匹配.Value;
             var 最佳=string.Empty; var 分数=int.MinValue;
             for (var 起=0;起<文本.Length;起++)
-            { var 最大=Math.Min(6,文本.Length-起); for (var 长度=最大;长度>=2;长度--)
+            { var 最大=Math.Min(固化规则数据.最大中文播报字数,文本.Length-起); for (var 长度=最大;长度>=2;长度--)
               { var 候选=文本.Substring(起,长度); var 短语=规则词汇.是短语(候选); if(!短语 && !规则词汇.是普通词(候选)) continue; if(候选.EndsWith("的",StringComparison.Ordinal) || 候选.EndsWith("了",StringComparison.Ordinal) || 非独立称呼词.Contains(候选)) continue; var 值=(短语?1000:0)+长度*20-起; if(值>分数){最佳=候选;分数=值;} } }
-            return 最佳.Length > 0 || !允许截断 || 文本.Any(ch => !昵称扫描器.是汉字(ch)) ? 最佳 : 文本.Substring(0, 6);
+            return 最佳.Length > 0 || !允许截断 || 文本.Any(ch => !昵称扫描器.是汉字(ch)) ? 最佳 : 文本.Substring(0, 固化规则数据.最大中文播报字数);
         }
 
         private static string 选择中文片段(string 文本, bool 允许截断 = false)
@@ -346,7 +346,7 @@ namespace CustomerNicknameAnalysis
     {
         internal static bool 允许(string 文本)
         {
-            if (文本 == null || 文本.Length > 32) return false;
+            if (文本 == null || 文本.Length > 固化规则数据.最大播报原文字符数) return false;
             var 拼音 = 0;
             var 当前英文 = 0;
             var 英文词 = 0;
@@ -364,7 +364,7 @@ namespace CustomerNicknameAnalysis
                 }
                 else if (昵称扫描器.是汉字(c) || (c >= '0' && c <= '9')) 拼音++;
                 else if (c != ' ' && c != '.' && c != '-') return false;
-                if (拼音 > 6) return false;
+                if (拼音 > 固化规则数据.最大播报预算) return false;
             }
             return 文本.Length == 0 || 拼音 > 0;
         }

@@ -38,7 +38,7 @@ namespace CustomerNicknameAnalysis
                 return 空结果();
             }
 
-            if (文本.Length > 512)
+            if (文本.Length > 固化规则数据.最大字符数)
             {
                 return new 联系处理结果 { 显示 = string.Empty, 连续片段 = new string[0], 规则编号 = new[] { "C06" } };
             }
@@ -468,7 +468,7 @@ namespace CustomerNicknameAnalysis
             {
                 return false;
             }
-            if (文本.Length > 512)
+            if (文本.Length > 固化规则数据.最大字符数)
             {
                 return true;
             }
@@ -506,7 +506,7 @@ namespace CustomerNicknameAnalysis
             {
                 return false;
             }
-            if (文本.Length > 512)
+            if (文本.Length > 固化规则数据.最大字符数)
             {
                 return true;
             }
@@ -557,7 +557,7 @@ namespace CustomerNicknameAnalysis
             {
                 return false;
             }
-            if (文本.Length > 512)
+            if (文本.Length > 固化规则数据.最大字符数)
             {
                 return true;
             }
