@@ -21,12 +21,12 @@ namespace 数据库
         {
             // Records missing the property get a null sort key, so with OrderBy they sort first,
             // and with OrderByDescending they sort last.
-            var aaa = Tointtobytes(list, 属性名, 排序属性类型);
+            var 排序键s = Tointtobytes(list, 属性名, 排序属性类型);
             IEnumerable<inttobytes> sortedValues;
             if (降序排序)
-                sortedValues = aaa.OrderByDescending(a => a.b);
+                sortedValues = 排序键s.OrderByDescending(a => a.b);
             else
-                sortedValues = aaa.OrderBy(a => a.b);
+                sortedValues = 排序键s.OrderBy(a => a.b);
             // OrderBy and OrderByDescending are stable sorts, so ids with equal keys keep their
             // incoming order.
             return sortedValues.Select(a => a.i).ToList();
@@ -34,21 +34,21 @@ namespace 数据库
         public static List<inttobytes> Tointtobytes(List<int> list, string 属性名, Type 排序属性类型)
         {
             int 属性号 = Bytes编号表.取编号(属性名);
-            var aaa = list.Select(a => new inttobytes
+            var 排序键s = list.Select(a => new inttobytes
             {
                 i = a,
                 b = ByteConvertHelper.ToObject(数据记录s.Def.Get(a, 属性号)?.值, 排序属性类型)
             });
-            return aaa.ToList();
+            return 排序键s.ToList();
         }
         public object 查询(string 返回值属性名, Type 返回值类型, int 数组编号)
         {
-            var aa = 集合.GetToList();
+            var 行编号s = 集合.GetToList();
             if (排序信息 != null && 排序信息.属性名称 != null)
-                aa = 排序(aa, 排序信息.属性名称, 排序信息.属性类型,排序信息.降序排序);
+                行编号s = 排序(行编号s, 排序信息.属性名称, 排序信息.属性类型,排序信息.降序排序);
             // Sorts the whole matching set on every call, then indexes it; an out-of-range 数组编号
             // throws IndexOutOfRangeException.
-            int 行编号 = aa.ToArray()[数组编号];
+            int 行编号 = 行编号s.ToArray()[数组编号];
             int 属性编号 = Bytes编号表.取编号(返回值属性名);
             var a = 数据记录s.Def.Get(行编号, 属性编号);
             // A record without the requested property yields null rather than a default of 返回值类型.
@@ -59,34 +59,34 @@ namespace 数据库
 
         public List<object> ToObjectList(Type type, int 起始 = 0, int 数量 = -1)
         {
-            var aaa = 集合.GetToList();
-            if (aaa.Count == 0)
+            var 行编号s = 集合.GetToList();
+            if (行编号s.Count == 0)
                 return new List<object>();
-            var ppp = 数据基础功能.GetPropertiesNadkey(type);
+            var 属性s = 数据基础功能.GetPropertiesNadkey(type);
             // Sorting applies only when the sort property exists on the target type, so an unknown
             // name leaves ids in collection order.
             if (排序信息 != null && 排序信息.属性名称 != null)
             {
-                var b = ppp.Find(a => a.Name == 排序信息.属性名称);
+                var b = 属性s.Find(a => a.Name == 排序信息.属性名称);
                 if (b != null)
-                    aaa = 排序(aaa, b.Name, b.PropertyType, 排序信息.降序排序);
+                    行编号s = 排序(行编号s, b.Name, b.PropertyType, 排序信息.降序排序);
             }
             if (数量 < 0)
-                数量 = aaa.Count();
-            // Clamps the page end; for example 起始 = 8, 数量 = 5 over 10 ids gives ccc = 10, 数量 = 2.
-            int ccc = 起始 + 数量;
-            if (ccc > aaa.Count)
+                数量 = 行编号s.Count();
+            // Clamps the page end; for example 起始 = 8, 数量 = 5 over 10 ids gives 结束 = 10, 数量 = 2.
+            int 结束 = 起始 + 数量;
+            if (结束 > 行编号s.Count)
             {
-                ccc = aaa.Count;
+                结束 = 行编号s.Count;
                 // Math.Max stops a negative capacity when 起始 is past the end, which would make the
                 // List constructor throw.
-                数量 = Math.Max(ccc - 起始, 0);
+                数量 = Math.Max(结束 - 起始, 0);
             }
             List<object> obj = new List<object>(数量);
-            for (int i = 起始; i < ccc; i++)
+            for (int i = 起始; i < 结束; i++)
             {
-                int id = aaa[i];
-                obj.Add(数据记录s.Def.GetObject(id, type,ppp));
+                int id = 行编号s[i];
+                obj.Add(数据记录s.Def.GetObject(id, type,属性s));
             }
             return obj;
         }
