@@ -98,7 +98,11 @@ public class 磁盘清理Tests
     {
         var 后端 = new 测试后端().加文件(2, 10);
         using var 服务 = new 磁盘清理服务(后端, TimeSpan.FromMinutes(2));
+        // A listener that waits on another thread reading the service state must not deadlock.
+        bool 他线程可读 = true;
+        服务.进度更新 += 进度 => { if (进度.当前阶段 == "准备中") 他线程可读 &= Task.Run(() => 服务.最新进度).Wait(5000); };
         var 结果 = 运行至结束(服务, () => { 服务.启动(); return true; });
+        Assert.True(他线程可读);
         Assert.Equal(磁盘清理停止原因.空间正常, 结果.停止原因);
         Assert.Equal("软件启动", 结果.触发原因);
         Assert.Equal(0, 后端.删除次数);

@@ -69,10 +69,21 @@ public class 数据库Tests
         Assert.Equal(1, 默认.TryInsertAll(new[] { new 会员 { 号码 = "1", 名字 = "原" }, new 会员 { 号码 = "1", 名字 = "重复" } }));
         Assert.Equal("原", 默认.ToListAll<会员>().Single().名字);
         Assert.Equal(new[] { "张三:12", "李四:21", "王五:5" }, 默认.ToListAll<收款>().Select(x => x.顾客 + ":" + x.金额).ToArray());
+        // Set queues field changes under the record's key; Update writes them in one statement.
+        object 键 = 甲.编号;
+        SQLiteHelper.主.Set("收款", "顾客", 键, "赵六");
+        SQLiteHelper.主.Set("收款", "金额", 键, 13.0);
+        SQLiteHelper.主.Update();
+        Assert.Equal("赵六:13", 默认.ToListAll<收款>().Where(x => x.编号 == 甲.编号).Select(x => x.顾客 + ":" + x.金额).Single());
         默认.Delete(甲);
         Assert.Equal(2, 默认.ToListAll<收款>().Count);
         默认.删除表<收款>();
         Assert.Throws<SQLiteException>(() => 默认.Execute("select count(*) from 收款"));
+        // A missing table is filled from a lazy default factory; the objects returned are the ones inserted.
+        Func<IEnumerable<object>> 缺省 = () => Enumerable.Range(0, 2).Select(i => (object)new 收款 { 顾客 = "缺省" + i });
+        Assert.All(默认.恢复ListAll<收款>(缺省), x => Assert.NotEqual(0, x.编号));
+        默认.删除表<收款>();
+        Assert.All(默认.Query(typeof(收款), "select * from 收款", 缺省), x => Assert.NotEqual(0, ((收款)x).编号));
     });
 
     [Fact]
@@ -174,6 +185,9 @@ public class 数据库Tests
         int 编号 = Bytes编号表.取编号("顾客");
         Assert.Equal(编号, Bytes编号表.取编号("顾客"));
         Assert.NotEqual(编号, Bytes编号表.取编号("金额"));
+        var 一条 = new 理论数据库.一条();
+        一条.存值("金额", 2);
+        Assert.Equal(2, 一条.查询("金额"));
     });
 
     [Fact]

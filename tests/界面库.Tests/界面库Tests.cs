@@ -93,6 +93,48 @@ public class 界面库Tests
     }
 
     [Fact]
+    public void 控件_布局方式与自动尺寸()
+    {
+        界面.运行(() =>
+        {
+            using (var 窗口 = new 自绘窗口 { ClientSize = new Size(400, 300) })
+            {
+                界面库.控件 块(界面库.控件.区域布局方式 方式, int 宽, int 高, 界面库.控件 父)
+                {
+                    var 新 = new 容器 { 布局方式 = 方式, 缺省区 = new Rectangle(0, 0, 宽, 高) };
+                    父.添加控件(新);
+                    return 新;
+                }
+                var 根 = 窗口.root控件;
+                float 缩放 = 根.缩放;
+                // 无: the control keeps the position the user gave.
+                var 自由 = 块(界面库.控件.区域布局方式.无, 200, 200, 根);
+                自由.缺省区 = new Rectangle(50, 60, 200, 200);
+                Assert.Equal(new Rectangle(50, 60, 自由.Get宽度(), 自由.Get高度()), 自由.占有区域);
+                // A taller control joining a row pushes the free area below it down.
+                块(界面库.控件.区域布局方式.左排列, 60, 30, 自由);
+                var 高块 = 块(界面库.控件.区域布局方式.左排列, 60, 40, 自由);
+                var 下方 = 块(界面库.控件.区域布局方式.上停靠, 60, 20, 自由);
+                Assert.Equal(高块.占有区域.Bottom, 下方.占有区域.Y);
+                // An auto-height container sums its top-docked children and is 0 with only left-docked ones.
+                var 自动 = 块(界面库.控件.区域布局方式.无, 100, 0, 根);
+                自动.高度自动 = true;
+                块(界面库.控件.区域布局方式.上停靠, 0, 20, 自动);
+                块(界面库.控件.区域布局方式.上停靠, 0, 30, 自动);
+                Assert.Equal((int)(20 * 缩放) + (int)(30 * 缩放), 自动.Get高度());
+                var 左停 = 块(界面库.控件.区域布局方式.无, 100, 0, 根);
+                左停.高度自动 = true;
+                块(界面库.控件.区域布局方式.左停靠, 20, 0, 左停);
+                Assert.Equal(0, 左停.Get高度());
+                // A new font is used after the old one was drawn.
+                var 字号 = 窗口.标题栏.字体.Size;
+                窗口.标题栏.字体 = new Font(Control.DefaultFont.FontFamily, 40f);
+                Assert.NotEqual(字号, 窗口.标题栏.字体.Size);
+            }
+        });
+    }
+
+    [Fact]
     public void 图标_填充裁剪与适应留边()
     {
         using (var 图 = new Bitmap(20, 10))

@@ -194,14 +194,15 @@ public sealed class 磁盘清理服务 : IDisposable {
 
     private void 提交自动检查(string? 触发原因) {
         // This is an early exit only. The worker checks the same flags again under the lock,
-        // because they may change before it runs.
+        // because they may change before it runs. It starts the run outside the lock, so progress
+        // listeners do not run while the lock is held; 尝试开始 checks the flags again.
         if (!自动清理已启用) return;
         ThreadPool.QueueUserWorkItem(_ => {
             try {
                 lock (同步锁) {
                     if (已释放 || !已启动调度 || !自动清理启用字段) return;
-                    尝试开始(磁盘清理请求.自动请求(触发原因));
                 }
+                尝试开始(磁盘清理请求.自动请求(触发原因));
             } catch { }
         });
     }

@@ -194,9 +194,9 @@ namespace 界面库
             }
             set 
             { 
-                // Setting a font does not clear the cached scaled font, so the new one is used
-                // only after 清除缓存.
+                // Setting a font clears the cached scaled fonts and layout, like a new scale does.
                 自定义字体 = value; 
+                清除缓存();
             }
         }
 
@@ -245,7 +245,9 @@ namespace 界面库
                 _ = 上一个.占有区域;
                 lastRect = 上一个.剩余可布局区域;
             }
-            if (lastRect == null) return;
+            // A previous sibling still in its own layout has no free area yet. The flag is reset
+            // so the next read lays this control out again.
+            if (lastRect == null) { 已布局 = false; return; }
 
             int width = Get宽度();
             int height = Get高度();
@@ -330,8 +332,8 @@ namespace 界面库
                         // control moves the free area down by 10.
                         int 差 = height - lastRect.上区域.Height;
                         lastRect.上区域.Height = height;
-                        lastRect.下区域.Y -= 差;
-                        lastRect.下区域.Height += 差;
+                        lastRect.下区域.Y += 差;
+                        lastRect.下区域.Height -= 差;
                     }
                     if (布局方式 == 区域布局方式.左排列)
                     {
@@ -350,6 +352,8 @@ namespace 界面库
                     lastRect.上区域.Width -= width;
                     break;
                 default:
+                    // 无 and the modes without their own case keep the position the user gave.
+                    控件区域缓存 = new Rectangle(缺省的位置, new Size(width, height));
                     break;
             }
 
@@ -662,9 +666,9 @@ namespace 界面库
             {
                 switch (布局方式)
                 {
-                    case 区域布局方式.上停靠:
                     case 区域布局方式.铺满:
                         return 0;
+                    case 区域布局方式.上停靠:
                     case 区域布局方式.下停靠:
                         return 占有区域.Y;
                     default:
@@ -722,9 +726,8 @@ namespace 界面库
                 并入(ref minY, ref maxY, child.Y, child.Get高度());
             }
 
-            // Returns the span of the merged intervals. If every child is skipped, minY stays at
-            // int.MaxValue and the result is a large negative number.
-            return maxY - minY;
+            // Returns the span of the merged intervals, or 0 if every child is skipped.
+            return minY == int.MaxValue ? 0 : maxY - minY;
         }
 
         /// <summary>
@@ -751,7 +754,7 @@ namespace 界面库
                 并入(ref minX, ref maxX, child.X, child.Get宽度());
             }
 
-            return maxX - minX;
+            return minX == int.MaxValue ? 0 : maxX - minX;
         }
         /// <summary>
         /// Widens the range [min, max) so it covers [起始, 起始+长度). Gaps between intervals are counted

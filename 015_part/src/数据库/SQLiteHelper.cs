@@ -490,6 +490,7 @@ namespace 数据库
             if (data == null)
             {
                 data = new 记录() { key = key, 表名 = 表名 };
+                记录.list.Add(data);
                 var 字段值 = new 记录.字段值()
                 {
                     val = val,
@@ -532,13 +533,14 @@ namespace 数据库
                 List<object> list = new List<object>(字段值List.Count + 1);
                 foreach (var item in 字段值List)
                 {
-                    command += item.字段 + "=? ";
+                    command += item.字段 + "=?,";
                     list.Add(item.val);
                 }
-                // The key value is written into the SQL text itself. Only the field values are
-                // bound as parameters.
-                command += string.Format("where {0}=?", key);
-                SQLiteHelper.主.Execute(command, list);
+                // The key column comes from the table's mapping. The key value is bound after the
+                // field values.
+                list.Add(key);
+                command = command.TrimEnd(',') + " where " + SQLiteHelper.主.cnn.TableMappings.First(m => m.TableName == 表名).PK.Name + "=?";
+                SQLiteHelper.主.Execute(command, list.ToArray());
             }
         }
 
@@ -1037,13 +1039,13 @@ namespace 数据库
             }
             if (缺省初始化 != null)
             {
-                var items = 缺省初始化();
+                var items = 缺省初始化().ToList();
                 foreach (T item in items)
                 {
                     list.Add(item);
                 }
                 // Items that are not T throw during the loop above before anything is inserted.
-                // The factory's sequence is enumerated twice.
+                // The factory's sequence is enumerated once, so the list holds the inserted objects.
                 InsertAll(items);
             }
             return list;
@@ -1138,7 +1140,7 @@ namespace 数据库
                         return new List<object>();
                     else
                     {
-                        var items = 缺省初始化();
+                        var items = 缺省初始化().ToList();
                         InsertAll(items);
                         return items;
                     }

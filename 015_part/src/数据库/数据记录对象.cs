@@ -27,7 +27,7 @@ namespace 数据库
             int 长度;
         }
 
-        Dictionary<数据记录对象, int> 编号表;
+        Dictionary<数据记录对象, int> 编号表 = new Dictionary<数据记录对象, int>();
 
         List<记录> 记录s = new List<记录>();
         int max编号 = 0;

@@ -27,6 +27,7 @@ namespace 数据库
             {
                 表 收款记录 = 取表("收款记录");
                 List<一条> 一s = 收款记录.查询("", 0);
+                if (一s.Count == 0) return;
                 一条 一 = 一s[0];
                 一.存值("", 2);
             }
@@ -75,7 +76,7 @@ namespace 数据库
                 public int 值;
             }
 
-            List<属性的值记录> 记录s;
+            List<属性的值记录> 记录s = new List<属性的值记录>();
             int 取值(string 属性名, int 偏移时间)
             {
                 for (int i = 记录s.Count - 1; i >= 0; i--)
@@ -103,7 +104,7 @@ namespace 数据库
         public class 属性线
         {
             int 当前我时间 = 0;
-            Dictionary<int, int> 值记录s;
+            Dictionary<int, int> 值记录s = new Dictionary<int, int>();
             int 更改(int z)
             {
                 当前我时间++;
@@ -127,7 +128,7 @@ namespace 数据库
 
         public class 属性线0
         {
-            List<int> 值记录s;
+            List<int> 值记录s = new List<int>();
             int 更改(int z)
             {
                 值记录s.Add(z);
