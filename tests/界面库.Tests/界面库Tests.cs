@@ -108,8 +108,8 @@ public class 界面库Tests
                 var 根 = 窗口.root控件;
                 float 缩放 = 根.缩放;
                 // 无: the control keeps the position the user gave.
-                var 自由 = 块(界面库.控件.区域布局方式.无, 200, 200, 根);
-                自由.缺省区 = new Rectangle(50, 60, 200, 200);
+                var 自由 = new 容器 { 缺省区 = new Rectangle(50, 60, 200, 200) };
+                根.添加控件(自由);
                 Assert.Equal(new Rectangle(50, 60, 自由.Get宽度(), 自由.Get高度()), 自由.占有区域);
                 // A taller control joining a row pushes the free area below it down.
                 块(界面库.控件.区域布局方式.左排列, 60, 30, 自由);
@@ -126,7 +126,7 @@ public class 界面库Tests
                 左停.高度自动 = true;
                 块(界面库.控件.区域布局方式.左停靠, 20, 0, 左停);
                 Assert.Equal(0, 左停.Get高度());
-                // A new font is used after the old one was drawn.
+                // A new font is used after the old scaled one was cached.
                 var 字号 = 窗口.标题栏.字体.Size;
                 窗口.标题栏.字体 = new Font(Control.DefaultFont.FontFamily, 40f);
                 Assert.NotEqual(字号, 窗口.标题栏.字体.Size);
